@@ -1,0 +1,3 @@
+namespace Evnevan.Core.Cosmetics;
+
+internal abstract record DraftBackground;

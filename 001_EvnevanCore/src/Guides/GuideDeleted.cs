@@ -1,0 +1,3 @@
+namespace Evnevan.Core.Guides;
+
+public sealed record GuideDeleted(bool Deleted);

@@ -1,0 +1,3 @@
+namespace Evnevan.Core.Social;
+
+public sealed record FavoriteGame(string UniverseId, long? PlaytimeSeconds);

@@ -1,0 +1,8 @@
+using System;
+
+namespace Evnevan.Desktop.Shell;
+
+/// <summary>
+/// Text is read through a function, so the label can change between reads.
+/// </summary>
+internal sealed record TrayItem(Func<string> Text, Action Run);

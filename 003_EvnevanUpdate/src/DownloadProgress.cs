@@ -1,0 +1,4 @@
+namespace Evnevan.Update
+{
+    public sealed record DownloadProgress(long ReceivedBytes, DownloadStage Stage);
+}
