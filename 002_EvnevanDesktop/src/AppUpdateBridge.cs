@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security;

@@ -8,6 +8,7 @@ using Evnevan.Core.Activity;
 using Evnevan.Core.Guides;
 using Evnevan.Desktop.Overlay;
 using Evnevan.Desktop.Rpc;
+using WindowState = System.Windows.WindowState;
 
 namespace Evnevan.Desktop.Modules;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Frozen;
 using System.Text.Json;
 using System.Text.Json.Nodes;

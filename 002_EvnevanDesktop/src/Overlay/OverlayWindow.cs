@@ -12,6 +12,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Evnevan.Desktop.Rpc;
 using Evnevan.Desktop.Shell;
+using WindowState = System.Windows.WindowState;
 
 namespace Evnevan.Desktop.Overlay;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Web.WebView2.Core;
 using Evnevan.Core;
