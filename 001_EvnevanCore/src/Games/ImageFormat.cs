@@ -1,0 +1,9 @@
+namespace Evnevan.Core.Games;
+
+/// <summary>The picture formats the caches keep.</summary>
+public enum ImageFormat
+{
+    Png,
+    Jpeg,
+    WebP,
+}
