@@ -51,8 +51,8 @@ internal static class WindowLifecycle
         // Escalating means a rebuild, unless the app restarted under 60 s ago or has restarted
         // three times in the last half hour. Then it quits, because another rebuild could loop.
         var rebuild = Recent(sinceRestart, PageFailureWindow) || recentRestarts >= MaxRestarts
-            ? PageRecovery.Quit
-            : PageRecovery.Rebuild;
+            ? PageRecovery.Stop
+            : PageRecovery.Restart;
 
         // A renderer exit is reloaded first, and a second exit within 60 s of a reload escalates.
         // For a hang, an end under 10 s ago is still being awaited. Otherwise the renderer is
