@@ -44,6 +44,7 @@ public sealed class StandIns : IAsyncDisposable
     /// </summary>
     private static void Map(WebApplication app)
     {
+        TrelloStandIn.Map(app);
     }
 
     /// <summary>

@@ -9,9 +9,7 @@ public sealed class TrelloOptions
     /// <summary>Trello's REST API, ending in a slash.</summary>
     public string ApiBaseUrl { get; init; } = "https://api.trello.com/1/";
 
-    /// <summary>
-    /// The https hosts a cover is fetched from. A cover on the API's own origin is fetched as well.
-    /// </summary>
+    /// <summary>The https hosts a cover is fetched from.</summary>
     public IReadOnlySet<string> CoverHosts { get; init; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "trello.com", "trello-attachments.s3.amazonaws.com", "trello-backgrounds.s3.amazonaws.com" };
 

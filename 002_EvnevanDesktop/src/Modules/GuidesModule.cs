@@ -2,7 +2,6 @@ using System.Collections.Frozen;
 using System.IO;
 using System.Text.Json;
 using Evnevan.Core.Guides;
-using Evnevan.Core.Guides.Trello;
 using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Modules;
