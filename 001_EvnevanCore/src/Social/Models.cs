@@ -31,7 +31,7 @@ public sealed record SignedIn(string Token, Me Me)
     public override string ToString() => $"SignedIn {{ Token = [hidden], Me = {Me} }}";
 }
 
-public sealed record PresenceBeat(string State, PresenceGame? Game);
+public sealed record PresenceBeat(string State, PresenceGame? Game = null);
 public sealed record SharedGames(IReadOnlyList<FavoriteGame> Favorites, long? TotalPlaytimeSeconds);
 
 /// <summary>A roster entry: which Roblox account holds a Evnevan identity.</summary>
