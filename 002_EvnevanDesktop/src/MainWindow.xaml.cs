@@ -179,7 +179,14 @@ public partial class MainWindow : Window, IMainWindowHost
         IsVisibleChanged += (_, _) => PostWindowState();
         Closing += (sender, e) =>
         {
-            if (context.Quitting || closing) return;                     // real exit
+            if (context.Quitting || closing)                             // real exit
+            {
+                // Set first, so continuations still running see the window gone.
+                closing = true;
+                WindowLifecycle.Release(Path.Combine(dataRoot, WindowLifecycle.CloseErrorFile),
+                    DisposeChannel, lifetime.Cancel);
+                return;
+            }
             // The default close is cancelled, and WindowLifecycle decides what a close means.
             e.Cancel = true;
             WindowLifecycle.CloseAsync(context);
@@ -420,7 +427,7 @@ public partial class MainWindow : Window, IMainWindowHost
             // The loop ends only when no supplier is set or it returns null. Each link is consumed
             // whether or not it launches.
             if (raw is null) break;
-            try { await protocolLaunch.LaunchAsync(raw); }
+            try { await protocolLaunch.LaunchAsync(raw, lifetime.Token); }
             catch (Exception) { } // declined or rejected now; the handoff is still consumed
         }
     }
@@ -449,7 +456,7 @@ public partial class MainWindow : Window, IMainWindowHost
         await context.HostLock.WaitAsync();
         try
         {
-            await protocolLaunch.LaunchAsync(rawUri);
+            await protocolLaunch.LaunchAsync(rawUri, lifetime.Token);
         }
         catch (Exception) // incompatible, unverified and declined links all reach this shape
         {

@@ -12,7 +12,7 @@ internal static class WindowFit
         Math.Min(design.Width, Math.Floor(workArea.Width / scale.DpiScaleX)),
         Math.Min(design.Height, Math.Floor(workArea.Height / scale.DpiScaleY)));
 
-    internal static Int32Rect Place(Int32Rect window, Int32Rect workArea, bool center)
+    internal static Int32Rect Place(Int32Rect window, Int32Rect workArea, bool firstShow)
     {
         // An empty work area, or a window already fully inside it, leaves the window unchanged.
         if (workArea.Width <= 0 || workArea.Height <= 0 || Contains(workArea, window))
@@ -22,7 +22,7 @@ internal static class WindowFit
 
         var width = Math.Min(window.Width, workArea.Width);
         var height = Math.Min(window.Height, workArea.Height);
-        if (center)
+        if (firstShow)
         {
             return new Int32Rect(
                 workArea.X + (workArea.Width - width) / 2,
