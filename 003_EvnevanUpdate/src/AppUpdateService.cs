@@ -28,7 +28,7 @@ public sealed class AppUpdateService
     private string? readyArtifactPath;
     public const string PortableIsNewer = "This copy is newer than the Evnevan you can install now. Try again after the next release.";
 
-    public AppUpdateService(Uri? feedUri, Version installed, bool installedMode, HttpClient client, IReadOnlyDictionary<string, RSA> keys, IArtifactDownloader downloader, string dataRoot, UpdateInstallResult? lastInstallResult, IUpdateHighWaterStore? highWaterStore = null, bool autoDownload = false)
+    public AppUpdateService(Uri? feedUri, Version installed, bool installedMode, HttpClient client, IReadOnlyDictionary<string, RSA> keys, IArtifactDownloader downloader, string dataRoot, UpdateInstallResult? initialInstallResult, bool replayInstallResultToSink = false, IUpdateHighWaterStore? highWaterStore = null, bool autoDownload = false)
     {
         this.feedUri = feedUri;
         this.installed = Normalize(installed);
@@ -39,7 +39,7 @@ public sealed class AppUpdateService
         this.downloader = downloader;
         this.dataRoot = dataRoot;
         this.highWaterStore = highWaterStore ?? new FileUpdateHighWaterStore();
-        status = new(null, feedUri is null ? AppUpdatePhase.Idle : AppUpdatePhase.Unchecked, this.installed.ToString(3), null, null, [], 0, 0, !installedMode, null, LastCheckResult.Never, null, null, lastInstallResult);
+        status = new(null, feedUri is null ? AppUpdatePhase.Unsupported : AppUpdatePhase.Unchecked, this.installed.ToString(3), null, null, [], 0, 0, !installedMode, null, LastCheckResult.Never, null, null, replayInstallResultToSink ? initialInstallResult : null);
     }
 
     public AppUpdateStatus Current { get { lock (gate) return status; } }
@@ -69,6 +69,8 @@ public sealed class AppUpdateService
     public void ReleaseReadyClaim(ReadyUpdateClaim claim) { lock (gate) if (ReferenceEquals(readyClaim, claim)) readyClaim = null; }
 
     public Uri? AvailablePortableZipUrl { get { lock (gate) return !installedMode && status.Phase == AppUpdatePhase.Available ? offer?.Zip.Url : null; } }
+
+    public AppUpdateStatus BeginCheck() => BeginCheck(false);
 
     public AppUpdateStatus BeginCheck(bool manual)
     {

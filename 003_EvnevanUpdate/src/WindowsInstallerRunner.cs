@@ -18,4 +18,10 @@ public sealed class WindowsInstallerRunner : IInstallerRunner
         using var process=Process.Start(CreateStartInfo(verifiedMsiPath,logPath))?? throw new IOException("Installer did not start.");
         await process.WaitForExitAsync(); return process.ExitCode;
     }
+    public async Task<int> StartAsync(string msiPath, string arguments, UpdatePathLease lease)
+    {
+        using var process = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe"), arguments) { UseShellExecute = false })
+            ?? throw new IOException("Installer did not start.");
+        await process.WaitForExitAsync(); return process.ExitCode;
+    }
 }

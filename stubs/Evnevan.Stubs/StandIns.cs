@@ -11,11 +11,13 @@ namespace Evnevan.Stubs;
 public sealed class StandIns : IAsyncDisposable
 {
     private readonly WebApplication app;
+    private readonly ReleaseFeed releases;
 
-    private StandIns(WebApplication app, Uri baseAddress)
+    private StandIns(WebApplication app, Uri baseAddress, ReleaseFeed releases)
     {
         this.app = app;
         BaseAddress = baseAddress;
+        this.releases = releases;
     }
 
     /// <summary>Where the stand-ins listen, <c>http://127.0.0.1:port/</c>.</summary>
@@ -31,11 +33,12 @@ public sealed class StandIns : IAsyncDisposable
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
+        var releases = ReleaseFeed.Map(app);
         Map(app);
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.First();
-        return new StandIns(app, new Uri(address + "/"));
+        return new StandIns(app, new Uri(address + "/"), releases);
     }
 
     /// <summary>
@@ -57,6 +60,9 @@ public sealed class StandIns : IAsyncDisposable
         UseCookies = false,
         AllowAutoRedirect = false,
     });
+
+    /// <summary>The release feed stand-in signs its feeds with this key, which a test makes.</summary>
+    public void SignReleasesWith(string keyId, System.Security.Cryptography.RSA key) => releases.SignWith(keyId, key);
 
     /// <summary>The full path of a stand-in's data file.</summary>
     public static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
