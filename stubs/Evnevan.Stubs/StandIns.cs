@@ -48,6 +48,7 @@ public sealed class StandIns : IAsyncDisposable
     private static void Map(WebApplication app)
     {
         TrelloStandIn.Map(app);
+        EvnevanApiStandIn.Map(app);
     }
 
     /// <summary>
