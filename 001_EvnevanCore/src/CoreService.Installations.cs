@@ -23,9 +23,7 @@ public sealed partial class CoreService
     private List<Installation> FindInstallations()
     {
         var found = new List<Installation>();
-        var roblox = fixtureRoot ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Roblox");
-        var newest = Players(Path.Combine(roblox, "Versions"))
+        var newest = Players(Path.Combine(RobloxFolder(), "Versions"))
             .OrderByDescending(folder => File.GetLastWriteTimeUtc(Path.Combine(folder.FullName, PlayerExecutable)))
             .FirstOrDefault();
         if (newest is not null)
@@ -40,6 +38,10 @@ public sealed partial class CoreService
         }
         return found;
     }
+
+    /// <summary>Where Roblox keeps its versions and logs: the fixture root when one is given.</summary>
+    private string RobloxFolder() => fixtureRoot ?? Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Roblox");
 
     private static IEnumerable<DirectoryInfo> Players(string parent)
     {

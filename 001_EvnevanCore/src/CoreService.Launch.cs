@@ -1,5 +1,8 @@
+using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Evnevan.Core.Activity;
 using Evnevan.Core.Games;
 
 namespace Evnevan.Core;
@@ -52,7 +55,72 @@ public sealed partial class CoreService
                 throw new InvalidOperationException("The Evnevan-managed Player could not be verified. Repair it in Settings, or choose another Player.");
         }, cancellationToken);
 
-    private JsonNode Diagnostics() => throw new InvalidOperationException("Diagnostics are not available in this build yet.");
+    /// <summary>
+    /// What support needs to see: the selection and whether it is set up, the installations, the fast
+    /// flags the newest Player log says Roblox loaded and denied, the unreadable session lines, and
+    /// the Roblox processes (never looked at with a fixture).
+    /// </summary>
+    private JsonNode Diagnostics()
+    {
+        var selected = CurrentInstallationId();
+        var installation = FindInstallations().FirstOrDefault(found => found.Id == selected);
+        var flags = AppliedFlags();
+        return new JsonObject
+        {
+            ["generatedAt"] = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture),
+            ["version"] = typeof(CoreService).Assembly.GetName().Version?.ToString(3),
+            ["os"] = RuntimeInformation.OSDescription,
+            ["fixture"] = fixtureRoot is not null,
+            ["selection"] = new JsonObject
+            {
+                ["installationId"] = selected,
+                ["installed"] = installation is not null,
+                ["managed"] = installation?.Managed ?? false,
+                ["verified"] = HasVerifiedManagedSelection(),
+                ["modifiedFiles"] = installation is null ? 0 : StockRecord(installation).Count,
+            },
+            ["installations"] = Installations(),
+            ["flags"] = flags is null ? null : new JsonObject
+            {
+                ["observedAt"] = flags.ObservedAt,
+                ["loaded"] = new JsonArray(flags.Loaded.Select(name => (JsonNode)name).ToArray()),
+                ["denied"] = new JsonArray(flags.Denied.Select(name => (JsonNode)name).ToArray()),
+            },
+            ["sessions"] = new JsonObject { ["corruptLines"] = new SessionStore(dataRoot).CorruptLines },
+            ["processes"] = fixtureRoot is not null ? null : new JsonArray(RobloxPresence.OnThisPC.Look().Processes
+                .Select(process => (JsonNode)new JsonObject
+                {
+                    ["id"] = process.Id,
+                    ["launcher"] = process.Launcher,
+                    ["window"] = process.HasWindow,
+                    ["tray"] = process.ToTray,
+                }).ToArray()),
+        };
+    }
+
+    /// <summary>The settings dump and flag denials of the newest Player log, or null without one.</summary>
+    private AppliedReport? AppliedFlags()
+    {
+        var logs = new DirectoryInfo(Path.Combine(RobloxFolder(), "logs"));
+        var newest = logs.Exists
+            ? logs.EnumerateFiles("*.log")
+                .Select(file => (File: file, Started: LogLineParser.TryReadPlayerLogName(file.Name, out var at) ? at : (DateTimeOffset?)null))
+                .Where(log => log.Started is not null)
+                .MaxBy(log => log.Started).File
+            : null;
+        if (newest is null) return null;
+        var reader = new AppliedFlagsReader();
+        // Roblox keeps writing its log while it runs.
+        using (var text = new StreamReader(new FileStream(newest.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+        {
+            while (text.ReadLine() is { } raw)
+            {
+                reader.Feed(raw, LogLineParser.Line(raw));
+            }
+        }
+        reader.Finish();
+        return reader.Report;
+    }
 
     /// <summary>A string field, or null when it is absent or null; any other kind is refused.</summary>
     private static string? Optional(JsonElement args, string name)

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Evnevan.Core.Activity;
 using Evnevan.Core.Reconciler;
 
 namespace Evnevan.Core;
@@ -83,17 +84,13 @@ internal static class Workspace
         }
         if (profile["flags"] is { } flags)
         {
-            if (flags is not JsonObject values || values.Any(pair => !IsFlagName(pair.Key)
+            if (flags is not JsonObject values || values.Any(pair => !LogLineParser.IsFlagName(pair.Key)
                 || pair.Value is not JsonValue value
                 || value.GetValueKind() is not (System.Text.Json.JsonValueKind.String or System.Text.Json.JsonValueKind.Number
                     or System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)))
                 throw new ArgumentException("A profile's flags are not valid.");
         }
     }
-
-    /// <summary>A fast flag's name: letters, digits and underscores, at most 128.</summary>
-    public static bool IsFlagName(string name) =>
-        name.Length is > 0 and <= 128 && name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
 
     private static T? Optional<T>(JsonObject owner, string name)
     {

@@ -184,4 +184,25 @@ public sealed class CoreServiceTests : IDisposable
     [InlineData("""{"installationId":"roblox","profileId":"gone"}""")]
     public Task RefusesALaunchPlanItCannotMake(string json) =>
         Assert.ThrowsAsync<ArgumentException>(() => Core().ExecuteAsync("launch_plan", Args(json)));
+
+    [Fact]
+    public async Task DiagnosesTheSelectionAndTheFlagsRobloxLoaded()
+    {
+        var core = Core();
+        await Run(core, "save_state", State);
+        await Applied(core, "preview_profile", "apply_profile", NightOnRoblox);
+        Directory.CreateDirectory(Path.Combine(fixture, "logs"));
+        File.WriteAllLines(Path.Combine(fixture, "logs", "0.650.0.6500123_20260102T030405Z_Player_A1B2C_last.log"),
+        [
+            """2026-01-02T03:04:06.000Z,1.000000,1a2b,6 [FLog::ClientSettings] Applied: "{"DFIntFrames":"240","FFlagDebugSky":"True"}" """.TrimEnd(),
+            "2026-01-02T03:04:07.000Z,2.000000,1a2b,6 [FLog::ClientSettings] Denied: FFlagDebugSky",
+        ]);
+
+        var report = await Run(core, "diagnostics");
+
+        Assert.Equal(1, (int)report["selection"]!["modifiedFiles"]!);
+        Assert.Equal("DFIntFrames", (string?)report["flags"]!["loaded"]!.AsArray().Single());
+        Assert.Equal("FFlagDebugSky", (string?)report["flags"]!["denied"]!.AsArray().Single());
+        Assert.Null(report["processes"]);
+    }
 }
