@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Evnevan.Core.Activity;
+using Evnevan.Core.Roblox;
 using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Shell;
