@@ -18,6 +18,8 @@ public enum FileHold
 /// <remarks>Not thread-safe; one caller polls it.</remarks>
 public sealed class RobloxLogWatcher(IReadOnlyList<string> roots, DateTimeOffset since, Func<string, FileHold>? probe = null)
 {
+    // File times can be coarser than the clock (FAT keeps two seconds), so the cutoff allows that much.
+    private static readonly TimeSpan TimeSlack = TimeSpan.FromSeconds(2);
     private readonly Func<string, FileHold> probe = probe ?? Probe;
     private readonly Dictionary<string, Tail> tails = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> finished = new(StringComparer.OrdinalIgnoreCase);
@@ -82,7 +84,7 @@ public sealed class RobloxLogWatcher(IReadOnlyList<string> roots, DateTimeOffset
         {
             return new DirectoryInfo(root).EnumerateFiles("*.log")
                 .Where(file => LogLineParser.TryReadPlayerLogName(file.Name, out _)
-                    && file.LastWriteTimeUtc >= since.UtcDateTime)
+                    && file.LastWriteTimeUtc >= since.UtcDateTime - TimeSlack)
                 .Select(file => file.FullName)
                 .ToArray();
         }
