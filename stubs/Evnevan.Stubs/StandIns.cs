@@ -49,6 +49,7 @@ public sealed class StandIns : IAsyncDisposable
     {
         TrelloStandIn.Map(app);
         EvnevanApiStandIn.Map(app);
+        app.MapRobloxGames();
     }
 
     /// <summary>
