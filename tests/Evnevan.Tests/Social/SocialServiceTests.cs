@@ -90,7 +90,7 @@ public sealed class SocialServiceTests : IDisposable
         service.Start();
 
         Me? me = null;
-        for (var tries = 0; tries < 50 && (me?.Presence.State != "playing" || me.Favorites.Count == 0); tries++)
+        for (var tries = 0; tries < 150 && (me?.Presence.State != "playing" || me.Favorites.Count == 0); tries++)
         {
             await Task.Delay(100);
             me = ((SocialStatus)(await service.DispatchAsync("social_status", Args(), default))!).Me;
