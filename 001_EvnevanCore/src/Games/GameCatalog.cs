@@ -57,7 +57,11 @@ public sealed class GameCatalog
                 universeId = await api.UniverseOfAsync(placeId, cancellation);
                 if (universeId is not null)
                 {
-                    lock (gate) saved.Places[placeId] = universeId;
+                    lock (gate)
+                    {
+                        saved.Places[placeId] = universeId;
+                        Save();
+                    }
                 }
             }
             if (universeId is not null) universes[placeId] = universeId;

@@ -89,22 +89,25 @@ public sealed class RobloxPublicApi : IDisposable
     };
 
     /// <summary>
-    /// A display name as it may be shown: control, format (bidi) and separator characters other
-    /// than a plain space dropped, runs of spaces folded, trimmed. May come back empty.
+    /// A display name as it may be shown: control, format (bidi), private and unassigned characters
+    /// dropped, each run of spaces made one plain space, trimmed. May come back empty.
     /// </summary>
     public static string Clean(string displayName)
     {
         var builder = new StringBuilder(displayName.Length);
-        foreach (var ch in displayName)
+        foreach (var rune in displayName.EnumerateRunes())
         {
-            var category = char.GetUnicodeCategory(ch);
+            var category = Rune.GetUnicodeCategory(rune);
             if (category is UnicodeCategory.Control or UnicodeCategory.Format or UnicodeCategory.LineSeparator
-                or UnicodeCategory.ParagraphSeparator or UnicodeCategory.Surrogate or UnicodeCategory.PrivateUse
-                or UnicodeCategory.OtherNotAssigned)
+                or UnicodeCategory.ParagraphSeparator or UnicodeCategory.PrivateUse or UnicodeCategory.OtherNotAssigned
+                || rune == Rune.ReplacementChar)
                 continue;
-            var clean = category == UnicodeCategory.SpaceSeparator ? ' ' : ch;
-            if (clean == ' ' && (builder.Length == 0 || builder[^1] == ' ')) continue;
-            builder.Append(clean);
+            if (category == UnicodeCategory.SpaceSeparator)
+            {
+                if (builder.Length > 0 && builder[^1] != ' ') builder.Append(' ');
+                continue;
+            }
+            builder.Append(rune.ToString());
         }
         return builder.ToString().TrimEnd();
     }

@@ -229,6 +229,6 @@ public sealed partial class PrivateServers(
     private static partial Regex ServerId();
 
     // https://www.roblox.com/games/<place>[/<slug>]?privateServerLinkCode=<code>, the link Roblox shares.
-    [GeneratedRegex(@"^https://(?:www\.)?roblox\.com/games/(?<place>[1-9][0-9]{0,19})(?:/[A-Za-z0-9_-]*)?/?\?privateServerLinkCode=(?<code>[0-9]{1,64})\z", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^https://(?:www\.)?roblox\.com/games/(?<place>[1-9][0-9]{0,18})(?:/[A-Za-z0-9_-]*)?/?\?privateServerLinkCode=(?<code>[0-9]{1,64})\z", RegexOptions.CultureInvariant)]
     private static partial Regex ShareLink();
 }
