@@ -31,7 +31,11 @@ public static class RobloxGamesStandIn
             {
                 ["id"] = (long)game["universeId"]!, ["rootPlaceId"] = (long)game["rootPlaceId"]!,
                 ["name"] = (string)game["name"]!, ["description"] = (string)game["description"]!,
-                ["creator"] = new JsonObject { ["name"] = (string)game["creator"]!, ["type"] = "Group" },
+                ["creator"] = new JsonObject
+                {
+                    ["id"] = (long)game["creatorId"]!, ["name"] = (string)game["creator"]!,
+                    ["type"] = (string)game["creatorType"]!, ["hasVerifiedBadge"] = false,
+                },
                 ["playing"] = (long)game["playing"]!, ["visits"] = (long)game["visits"]!,
                 ["maxPlayers"] = (long)game["maxPlayers"]!, ["favoritedCount"] = (long)game["favorites"]!,
                 ["created"] = (string)game["created"]!, ["updated"] = (string)game["updated"]!,

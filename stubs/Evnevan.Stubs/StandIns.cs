@@ -50,6 +50,7 @@ public sealed class StandIns : IAsyncDisposable
         TrelloStandIn.Map(app);
         EvnevanApiStandIn.Map(app);
         app.MapRobloxGames();
+        app.MapRobloxMarket();
     }
 
     /// <summary>

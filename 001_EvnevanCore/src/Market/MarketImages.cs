@@ -126,6 +126,36 @@ public sealed partial class MarketImages
         }
     }
 
+    /// <summary>Key → file name of what is on disk: read from the folder on first use, then kept by
+    /// <see cref="Store"/>. Of two files for one key, the newer is the one that counts.</summary>
+    private Dictionary<string, string> Index()
+    {
+        if (index != null)
+        {
+            return index;
+        }
+        var found = new Dictionary<string, string>(StringComparer.Ordinal);
+        try
+        {
+            if (Directory.Exists(folder))
+            {
+                foreach (var file in new DirectoryInfo(folder).EnumerateFiles().OrderBy(file => file.LastWriteTimeUtc))
+                {
+                    var match = FileName().Match(file.Name);
+                    if (match.Success)
+                    {
+                        found[match.Groups["key"].Value] = file.Name;
+                    }
+                }
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // An unreadable folder simply starts the cache empty.
+        }
+        return index = found;
+    }
+
     /// <summary>Keeps the folder from growing without limit: the oldest files go first, by
     /// modification time, which each rewrite of a key resets — so this is roughly recently-used.</summary>
     private void Trim(Dictionary<string, string> files)
