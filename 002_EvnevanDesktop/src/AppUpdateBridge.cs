@@ -37,7 +37,7 @@ public sealed class AppUpdateBridge
         InstallCancelled,
         InstalledButNotOpened,
         NotRegistered,
-        "This copy is newer than the Evnevan you can install now. Try again after the next release."
+        AppUpdateService.PortableIsNewer
     };
 
     private readonly AppUpdateService service;
@@ -204,8 +204,8 @@ public sealed class AppUpdateBridge
                     "Only the trusted installed Evnevan can update in place.");
             }
 
-            // Anything but idle is already doing that work, so a second call is a harmless replay.
-            return Present(service.Current.Phase == AppUpdatePhase.Idle
+            // Anything but Available is already doing that work, so a second call is a harmless replay.
+            return Present(service.Current.Phase == AppUpdatePhase.Available
                 ? service.BeginDownload()
                 : service.Current);
         }
@@ -323,7 +323,7 @@ public sealed class AppUpdateBridge
 
             // A build no package system labels cannot install itself, and asking it to is a bug in
             // the caller, not an install problem, so it stays an exception.
-            if (status.Phase == AppUpdatePhase.None)
+            if (status.Phase == AppUpdatePhase.Unsupported)
             {
                 throw new InvalidOperationException("This build of Evnevan cannot install itself.");
             }

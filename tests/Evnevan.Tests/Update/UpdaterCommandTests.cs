@@ -58,3 +58,16 @@ public sealed class UpdaterCommandTests
         Assert.Throws<ArgumentException>(() => UpdaterCommand.Parse(unknown, LocalAppData));
     }
 }
+
+public sealed class InstallResultTests
+{
+    [Theory]
+    [InlineData(0, UpdateInstallResultKind.Success)]
+    [InlineData(1602, UpdateInstallResultKind.Cancelled)]
+    [InlineData(1618, UpdateInstallResultKind.ElevationRequired)]
+    [InlineData(3010, UpdateInstallResultKind.RestartRequired)]
+    [InlineData(1641, UpdateInstallResultKind.RestartRequired)]
+    [InlineData(1603, UpdateInstallResultKind.Failed)]
+    public void Installer_exit_codes_map_to_results(int exitCode, UpdateInstallResultKind kind) =>
+        Assert.Equal(kind, UpdateInstallResult.KindOf(exitCode));
+}
