@@ -12,9 +12,17 @@ namespace Evnevan.Tests.Update;
 /// </summary>
 public sealed class AppUpdateTests : IAsyncLifetime
 {
-    private readonly RSA key = RSA.Create(2048);
+    private readonly RSA key = NewKey();
     private readonly string root = Directory.CreateTempSubdirectory("evnevan-update-").FullName;
     private StandIns standIns = null!;
+
+    // Made here rather than on first use, so no key is generated inside the service's 5 s check.
+    private static RSA NewKey()
+    {
+        var key = RSA.Create(2048);
+        key.ExportParameters(false);
+        return key;
+    }
 
     public async Task InitializeAsync()
     {
@@ -87,7 +95,7 @@ public sealed class AppUpdateTests : IAsyncLifetime
     [MemberData(nameof(RefusedFeeds))]
     public async Task A_feed_that_does_not_verify_is_refused(string feed, string keyId, bool otherKey)
     {
-        using var other = RSA.Create(2048);
+        using var other = NewKey();
         var service = Service(Trust(feed, keyId, otherKey ? other : null));
 
         var status = await Settle(service, service.BeginCheck(true));
