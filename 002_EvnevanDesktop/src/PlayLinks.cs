@@ -89,7 +89,9 @@ public sealed class PlayLinks
             var saved = Read();
             if (on)
             {
-                if (!registration.QueryStatus().Registered) registration.RegisterCandidate();
+                var status = registration.QueryStatus();
+                if (!status.Eligible) throw new InvalidOperationException(status.Reason);
+                if (!status.Registered) registration.RegisterCandidate();
                 foreach (var scheme in Schemes) Take(scheme, saved);
             }
             else
@@ -111,7 +113,8 @@ public sealed class PlayLinks
         {
             var saved = Read();
             if (!saved.On) throw new InvalidOperationException(NotOnMessage);
-            if (registration.QueryStatus().Reason is { } reason) throw new InvalidOperationException(reason);
+            var status = registration.QueryStatus();
+            if (!status.Eligible) throw new InvalidOperationException(status.Reason);
             foreach (var scheme in Schemes) Take(scheme, saved);
             Write(saved);
         }
