@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Evnevan.Core.Activity;
+using Evnevan.Core.Cosmetics;
 using Evnevan.Core.Reconciler;
 
 namespace Evnevan.Core;
@@ -11,7 +12,6 @@ namespace Evnevan.Core;
 internal static class Workspace
 {
     public static IReadOnlySet<string> LaunchAfter { get; } = new HashSet<string>(["stay", "minimize", "close", "tray"]);
-    public static IReadOnlyList<string> ModKeys { get; } = ["cursor", "deathSound", "font", "sky"];
     public const int MaxProfileName = 60;
 
     public static JsonObject Default() => new()
@@ -78,7 +78,7 @@ internal static class Workspace
             throw new ArgumentException("A profile needs a name of at most 60 characters.");
         if (profile["mods"] is { } mods)
         {
-            if (mods is not JsonObject choices || choices.Any(pair => !ModKeys.Contains(pair.Key)
+            if (mods is not JsonObject choices || choices.Any(pair => !RobloxMods.Kinds.Any(kind => RobloxMods.Key(kind) == pair.Key)
                 || pair.Value is not (null or JsonValue) || pair.Value is JsonValue value && !value.TryGetValue(out string? _)))
                 throw new ArgumentException("A profile's mods are not valid.");
         }
