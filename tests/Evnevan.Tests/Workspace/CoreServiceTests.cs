@@ -186,6 +186,14 @@ public sealed class CoreServiceTests : IDisposable
         Assert.ThrowsAsync<ArgumentException>(() => Core().ExecuteAsync("launch_plan", Args(json)));
 
     [Fact]
+    public async Task ChecksTheInstallationBeforeADesktopLaunch()
+    {
+        var core = Core();
+        await core.CheckBeforeDesktopLaunchAsync("roblox", CancellationToken.None);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => core.CheckBeforeDesktopLaunchAsync("Player-gone", CancellationToken.None));
+    }
+
+    [Fact]
     public async Task DiagnosesTheSelectionAndTheFlagsRobloxLoaded()
     {
         var core = Core();
