@@ -51,6 +51,7 @@ public sealed class StandIns : IAsyncDisposable
         EvnevanApiStandIn.Map(app);
         app.MapRobloxGames();
         app.MapRobloxMarket();
+        app.MapRobloxPlayer();
     }
 
     /// <summary>

@@ -2,7 +2,7 @@ using System.IO;
 using System.Collections.Frozen;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Evnevan.Core.Player;
+using Evnevan.Core.ManagedPlayer;
 using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Modules;
