@@ -46,8 +46,12 @@ public sealed class ActivityService
             if (ended is null || string.CompareOrdinal(done.EndedAt, ended.EndedAt) >= 0) ended = done;
             pending.Add(RaiseChanged);
         };
+        tracker.AccountSeen += (userId, at) => pending.Add(() => AccountSeen?.Invoke(userId, at));
         presence.FollowSessions(() => live);
     }
+
+    /// <summary>Raised with a Roblox account the logs show playing, and when.</summary>
+    public event Action<string, DateTimeOffset>? AccountSeen;
 
     /// <summary>Raised when a session starts, changes or ends, and when a client starts or stops.</summary>
     public event Action<CurrentActivity>? Changed;

@@ -4,16 +4,15 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Net.Http.Headers;
 using System.Runtime;
-using Evnevan.Core.Characters;
 
 #pragma warning disable IDE0060, IDE0057, SYSLIB1045
 namespace Evnevan.Core.Avatar
 {
     public sealed record AvatarSettingsAnswer(bool Show, string Username, bool Available)
     {
-        public static AvatarSettingsAnswer Of(AvatarSettings settings, bool available) =>
+        public static AvatarSettingsAnswer Of(AvatarSettings settings, bool showInTaskbarSupported) =>
             settings is not null
-                ? new(settings.Show, settings.Username, available)
+                ? new(settings.Show, settings.Username, showInTaskbarSupported)
                 : throw new ArgumentNullException(nameof(settings));
     }
 

@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Evnevan.Core.Characters;
 
 namespace Evnevan.Core.Avatar
 {

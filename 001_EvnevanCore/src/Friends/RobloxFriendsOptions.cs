@@ -5,6 +5,9 @@ namespace Evnevan.Core.Friends;
 
 public sealed class RobloxFriendsOptions
 {
+    /// <summary>The address the cached headshots are served under, the public folder's host.</summary>
+    public const string DefaultCacheBaseUrl = "https://evnevan-cache.example/";
+
     public required string DataRoot { get; init; }
 
     public required string PublicRoot { get; init; }
@@ -25,7 +28,7 @@ public sealed class RobloxFriendsOptions
 
     public CancellationToken Lifetime { get; init; }
 
-    public string CacheBaseUrl { get; init; } = "https://evnevan-cache.example/";
+    public string CacheBaseUrl { get; init; } = DefaultCacheBaseUrl;
 
     public TimeSpan Tick { get; init; } = TimeSpan.FromSeconds(5);
 

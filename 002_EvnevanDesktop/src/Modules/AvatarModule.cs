@@ -85,7 +85,7 @@ public sealed class AvatarModule : IRpcModule
             settings => context.Events.Post("avatar", Answer(settings)));
 
         // Only a change of the active account retargets the service.
-        accounts.Changes += _ =>
+        accounts.Changed += _ =>
         {
             var active = accounts.Active;
             lock (gate)
