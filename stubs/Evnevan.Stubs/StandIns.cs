@@ -52,6 +52,7 @@ public sealed class StandIns : IAsyncDisposable
         app.MapRobloxGames();
         app.MapRobloxMarket();
         app.MapRobloxPlayer();
+        app.MapRobloxUsers();
     }
 
     /// <summary>
