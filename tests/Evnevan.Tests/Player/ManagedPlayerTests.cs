@@ -98,6 +98,7 @@ public sealed class ManagedPlayerTests : IAsyncLifetime
         });
         await Run(core, "player_start_install");
         await downloading.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Run(core, "player_start_check"));
         await Run(core, "player_cancel");
 
         Assert.Equal("cancelled", (string?)(await Ended(core))["phase"]);
@@ -119,6 +120,25 @@ public sealed class ManagedPlayerTests : IAsyncLifetime
         Assert.Equal(File.ReadAllBytes(StandIns.DataFile("roblox-player/content-sounds/ouch.ogg")),
             File.ReadAllBytes(Installed("content/sounds/ouch.ogg")));
         Assert.Equal([Build + "-content-sounds.zip"], fetched);
+    }
+
+    [Fact]
+    public async Task PruneKeepsTheSelectedTheLaunchedAndTheCurrentBuild()
+    {
+        foreach (var name in new[] { "Player-a", "Player-b", "Player-c", Id })
+        {
+            Directory.CreateDirectory(Path.Combine(data, CoreService.PlayerFolder, name));
+            File.WriteAllText(Path.Combine(data, CoreService.PlayerFolder, name, CoreService.PlayerExecutable), name);
+        }
+        var core = Core();
+        await Run(core, "save_state", """{"state":{"preferences":{"installationId":"Player-a"}}}""");
+        await Run(core, "player_start_check");
+        await Ended(core);
+
+        core.PruneManagedPlayers("Player-b");
+
+        Assert.Equal(["Player-a", "Player-b", Id],
+            (await Run(core, "player_status"))["installedIds"]!.AsArray().Select(id => (string?)id));
     }
 
     [Theory]
