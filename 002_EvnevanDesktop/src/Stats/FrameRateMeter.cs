@@ -99,9 +99,9 @@ internal sealed class FrameRateMeter : IDisposable
                 return;
             }
 
-            // The source is started only while access still reads Unknown; any other state leaves
-            // wanted set without starting anything.
-            if (access.State() != FpsAccess.Outcome.Unknown)
+            // The source is started only while access reads Ready; any other state leaves wanted
+            // set without starting anything.
+            if (access.State() != FpsAccessState.Ready)
             {
                 return;
             }
@@ -110,7 +110,7 @@ internal sealed class FrameRateMeter : IDisposable
             // than an empty one.
             roblox = robloxProcesses().ToHashSet();
 
-            var outcome = source.Start(Present);
+            var outcome = PresentSource.Of(source.Start(Present));
             if (outcome == PresentSource.Outcome.Started)
             {
                 running = true;
