@@ -25,9 +25,9 @@ internal sealed record OverlayServices {
 
     public required Func<string, bool> GuideExists { get; init; }
 
-    public required Func<string, string> GuideForUniverse { get; init; }
+    public required Func<string, string?> GuideForUniverse { get; init; }
 
-    public required Func<OverlayPreferences> ReadPreferences { get; init; }
+    public required Func<OverlayPreferences?> ReadPreferences { get; init; }
 
     public required string PlacementFile { get; init; }
 

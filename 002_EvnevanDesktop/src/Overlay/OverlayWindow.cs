@@ -36,7 +36,7 @@ public partial class OverlayWindow : Window
 
     /// <summary>
     /// The hosting mode decides transparency, background and the control type, and cannot change
-    /// after construction. Composed uses a transparent layered window; Windowed uses an opaque
+    /// after construction. Composition uses a transparent layered window; Windowed uses an opaque
     /// surface with a chrome-drawn resize band.
     /// </summary>
     internal OverlayWindow(HostContext context, OverlayHosting hosting, int debugPort)
@@ -46,7 +46,7 @@ public partial class OverlayWindow : Window
         this.debugPort = debugPort;
         Hosting = hosting;
         Title = "Evnevan overlay";
-        if (hosting == OverlayHosting.Composed)
+        if (hosting == OverlayHosting.Composition)
         {
             // Measured: without AllowsTransparency the exact same page, background,
             // size and position painted the surface over the whole window.
@@ -254,7 +254,7 @@ public partial class OverlayWindow : Window
         // skipped.
         new WindowInteropHelper(this).EnsureHandle();       // the handle exists before the first paint
         MoveTo(at);
-        if (Hosting == OverlayHosting.Composed) Opacity = 0;    // off the map until the renderer is known
+        if (Hosting == OverlayHosting.Composition) Opacity = 0;    // off the map until the renderer is known
         Topmost = true;
         // Inside Placing, a scale change caused by showing is not reported as a display change.
         Placing(Show);
@@ -271,7 +271,7 @@ public partial class OverlayWindow : Window
         // until then, so the base would show through. Naming the exact surface colour
         // is what makes the layer visible without a flash.
         options.DefaultBackgroundColor =
-            Hosting == OverlayHosting.Composed ? System.Drawing.Color.Transparent
+            Hosting == OverlayHosting.Composition ? System.Drawing.Color.Transparent
                 : System.Drawing.Color.FromArgb(255, Surface.R, Surface.G, Surface.B);
         // The two control types share no base method for this, so each is awaited separately.
         switch (control)
