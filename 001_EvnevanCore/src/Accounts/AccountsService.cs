@@ -11,16 +11,18 @@ public sealed class AccountsService
     private readonly AccountStore store;
     private readonly Func<IReadOnlyCollection<string>, CancellationToken, Task<IReadOnlyDictionary<string, RobloxUser>>>? names;
     private readonly CancellationToken lifetime;
+    private readonly bool canSignIn;
     private readonly object gate = new();
     private AccountsState state;
 
     public AccountsService(string dataRoot,
         Func<IReadOnlyCollection<string>, CancellationToken, Task<IReadOnlyDictionary<string, RobloxUser>>>? names,
-        CancellationToken lifetime)
+        CancellationToken lifetime, bool canSignIn = false)
     {
         store = new AccountStore(dataRoot);
         this.names = names;
         this.lifetime = lifetime;
+        this.canSignIn = canSignIn;
         var read = store.Read();
         state = read.State;
         if (read.Upgraded || read.Dropped.Count > 0) Write(state);
@@ -54,7 +56,7 @@ public sealed class AccountsService
         {
             var accounts = state.Accounts.OrderByDescending(account => account.LastSeenAt).Select(Shown).ToList();
             var active = Newest(state);
-            return new AccountsList(accounts, active?.UserId ?? "", active is null ? null : Shown(active), false);
+            return new AccountsList(accounts, active?.UserId ?? "", active is null ? null : Shown(active), canSignIn);
         }
     }
 
