@@ -83,7 +83,7 @@ public sealed record PackManifest(
     private static readonly string[] SoundSets = ["off", "soft", "crisp", "arcade"];
 
     /// <summary>The scene ids a pack may ship.</summary>
-    private static readonly string[] Scenes =
+    internal static readonly string[] Scenes =
         ["isles", "dawn", "neon", "frost", "verdant", "sakura", "ember", "lagoon", "dunes", "void"];
 
     /// <summary>Nebula as a pack's launcher body.</summary>

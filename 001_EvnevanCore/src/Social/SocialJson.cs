@@ -18,9 +18,8 @@ public static partial class SocialJson
     public static JsonSerializerOptions Options { get; } = new(JsonSerializerDefaults.Web);
 
     /// <summary>The scene ids a pack may ship, and so the ones flair may name.</summary>
-    public static IReadOnlySet<string> Scenes { get; } = FrozenSet.ToFrozenSet(
-        ["isles", "dawn", "neon", "frost", "verdant", "sakura", "ember", "lagoon", "dunes", "void"],
-        StringComparer.Ordinal);
+    public static IReadOnlySet<string> Scenes { get; } =
+        FrozenSet.ToFrozenSet(PackManifest.Scenes, StringComparer.Ordinal);
 
     /// <summary>A Roblox user or universe id: the same digits as every Roblox id.</summary>
     public static bool IsRobloxId([NotNullWhen(true)] string? value) => GameIds.IsUniverseId(value);
