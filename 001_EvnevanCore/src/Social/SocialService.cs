@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Evnevan.Core.Accounts;
 using Evnevan.Core.Games;
 
 namespace Evnevan.Core.Social;
@@ -59,6 +60,7 @@ public sealed class SocialService : IDisposable
     private string? token;
     private Me? me;
     private FriendLists? lists;
+    private DateTimeOffset? signedInAt;
     private Task? loop;
 
     public SocialService(SocialServiceOptions options)
@@ -92,6 +94,15 @@ public sealed class SocialService : IDisposable
     public bool SignedIn
     {
         get { lock (gate) return token is not null; }
+    }
+
+    /// <summary>
+    /// The Roblox account signed in, with its Pro; when it signed in is known for a sign-in made
+    /// since the service started. Null signed out, or until the service has said who it is.
+    /// </summary>
+    public SignedInAccount? Account
+    {
+        get { lock (gate) return token is null || me is null ? null : new(me.RobloxUserId, signedInAt, me.Pro); }
     }
 
     /// <summary>The answer while social is not configured: signed out, and every other request refused.</summary>
@@ -291,7 +302,7 @@ public sealed class SocialService : IDisposable
             if (!IsToken(signed.Token) || signed.Me is null) throw Shape();
             var own = await PictureAsync(Checked(signed.Me), cancellation);
             SaveToken(signed.Token);
-            lock (gate) (token, me, lists) = (signed.Token, own, null);
+            lock (gate) (token, me, lists, signedInAt) = (signed.Token, own, null, DateTimeOffset.UtcNow);
             sync.Reset(DateTimeOffset.UtcNow);
             Changed();
             Wake();
@@ -346,7 +357,7 @@ public sealed class SocialService : IDisposable
         lock (gate)
         {
             if (token != bearer) return;
-            (token, me, lists) = (null, null, null);
+            (token, me, lists, signedInAt) = (null, null, null, null);
         }
         try { File.Delete(sessionPath); }
         catch (Exception anomaly) when (anomaly is IOException or UnauthorizedAccessException) { }
