@@ -1,16 +1,14 @@
-using System.Text.RegularExpressions;
+using Evnevan.Core.Avatar;
 
 namespace Evnevan.Core.Games;
 
 /// <summary>
-/// Roblox ids as the clients accept them: 1 to 20 digits without a leading zero.
+/// Roblox ids as the clients accept them: 1 to 20 digits without a leading zero, the rule
+/// <see cref="AvatarRules.IsUserId"/> holds for every Roblox id.
 /// </summary>
-public static partial class GameIds
+public static class GameIds
 {
-    public static bool IsUniverseId(string? value) => value is not null && IdPattern().IsMatch(value);
+    public static bool IsUniverseId(string? value) => value is not null && AvatarRules.IsUserId(value);
 
-    public static bool IsPlaceId(string? value) => value is not null && IdPattern().IsMatch(value);
-
-    [GeneratedRegex(@"^[1-9][0-9]{0,19}\z", RegexOptions.CultureInvariant)]
-    private static partial Regex IdPattern();
+    public static bool IsPlaceId(string? value) => value is not null && AvatarRules.IsUserId(value);
 }
