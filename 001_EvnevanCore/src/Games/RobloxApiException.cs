@@ -1,10 +1,11 @@
 namespace Evnevan.Core.Games;
 
 /// <summary>
-/// A Roblox web API did not give a usable answer. The message is safe to show; the status is the
-/// HTTP status when one came back (429 is a rate limit).
+/// A Roblox web API did not give a usable answer. The message is safe to show, and reaches the
+/// page as a request's own message does; the status is the HTTP status when one came back (429 is
+/// a rate limit).
 /// </summary>
-public class RobloxApiException : Exception
+public class RobloxApiException : InvalidOperationException
 {
     public RobloxApiException(string message) : base(message)
     {

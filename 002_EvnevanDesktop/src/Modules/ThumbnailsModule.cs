@@ -1,4 +1,5 @@
 using System.Collections.Frozen;
+using System.IO;
 using System.Text.Json;
 using Evnevan.Core.Thumbnails;
 using Evnevan.Desktop.Rpc;
@@ -37,11 +38,17 @@ public sealed class ThumbnailsModule : IRpcModule
                 ThumbnailStore.ListArgs(args);
                 return Store(context).List();
             case "thumbnails_set":
-            {
-                var (kind, id, bytes) = ThumbnailStore.SetArgs(args);
-                // Decoding and encoding the picture is kept off the calling thread.
-                return await Task.Run(() => Store(context).SetAsync(kind, id, bytes, call.Cancellation));
-            }
+                try
+                {
+                    var (kind, id, bytes) = ThumbnailStore.SetArgs(args);
+                    // Decoding and encoding the picture is kept off the calling thread.
+                    return await Task.Run(() => Store(context).SetAsync(kind, id, bytes, call.Cancellation));
+                }
+                catch (InvalidDataException error)
+                {
+                    // The store's sentence for a picture it cannot take is the page's to show.
+                    throw new ArgumentException(error.Message);
+                }
             case "thumbnails_reset":
             {
                 var (kind, id) = ThumbnailStore.ResetArgs(args);

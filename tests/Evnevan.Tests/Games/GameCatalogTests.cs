@@ -50,6 +50,8 @@ public sealed class GameCatalogTests : IDisposable
         using var api = new RobloxPublicApi(new Answer(status), "1.0.0", TimeSpan.FromMilliseconds(200));
         var error = await Assert.ThrowsAsync<RobloxApiException>(() => Catalog(api).Get(["1000001"], CancellationToken.None));
         Assert.Equal(expected, error.StatusCode);
+        // The page is shown the messages of argument and operation failures alone.
+        Assert.IsAssignableFrom<InvalidOperationException>(error);
         Assert.Equal(status == 0 ? RobloxPublicApi.TimeoutMessage : status == 429 ? RobloxPublicApi.LimitedMessage : RobloxPublicApi.UnreadableMessage,
             error.Message);
     }
