@@ -5,7 +5,7 @@ namespace Evnevan.Core.Social;
 /// the HTTP status when one came back (429 is a rate limit), or 0 when the service could not be
 /// reached.
 /// </summary>
-public sealed class EvnevanApiException(int status, string message) : Exception(message)
+public sealed class EvnevanApiException(int status, string message) : InvalidOperationException(message)
 {
     public int Status { get; } = status;
 }

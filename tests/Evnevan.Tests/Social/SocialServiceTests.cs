@@ -159,6 +159,8 @@ public sealed class SocialServiceTests : IDisposable
         var lost = await Assert.ThrowsAsync<EvnevanApiException>(() => service.DispatchAsync("social_friends", Args(), default));
 
         Assert.Equal(0, lost.Status);
+        // The page is shown the messages of argument and operation failures alone.
+        Assert.IsAssignableFrom<InvalidOperationException>(lost);
         Assert.True(service.SignedIn);
     }
 
