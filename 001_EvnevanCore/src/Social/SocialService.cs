@@ -227,7 +227,7 @@ public sealed class SocialService : IDisposable
                 if (Current() is not null) await sync.StepAsync(connection, DateTimeOffset.UtcNow, cancellation);
             }
             catch (Exception) when (cancellation.IsCancellationRequested) { break; }
-            catch (Exception anomaly) when (anomaly is EvnevanApiException or SocialShapeException or InvalidOperationException)
+            catch (Exception anomaly) when (anomaly is SocialShapeException or InvalidOperationException)
             {
                 // A lost connection or a bad answer: the next tick tries again.
             }
