@@ -51,10 +51,10 @@ public sealed partial class CoreService
         "restore_snapshot" => Answer(() => RestoreSnapshot(args)),
         "diagnostics" => Answer(Diagnostics),
         "launch_plan" => Answer(() => LaunchPlan(args)),
-        // Issue 7: the packs and the cosmetics they carry (CoreService.Packs.cs).
+        // The packs and the cosmetics they carry (CoreService.Packs.cs).
         "packs_list" or "packs_save" or "packs_delete" or "packs_import" or "packs_export" or "mods_status" =>
             PacksAsync(method, args),
-        // Issue 8: the managed Player (CoreService.Player.cs).
+        // The managed Player (CoreService.Player.cs).
         "player_status" or "player_start_check" or "player_start_install" or "player_cancel"
             or "player_select" or "player_repair" => PlayerAsync(method, args),
         _ => throw new ArgumentException(UnknownRequest),

@@ -25,12 +25,13 @@ public sealed class GameCatalogTests : IDisposable
         var catalog = Catalog(api);
         var changed = new List<string>();
         catalog.Changed += ids => { lock (changed) changed.AddRange(ids); };
+        int Heard() { lock (changed) return changed.Count; }
 
         var place = Assert.Single(await catalog.Resolve(["2000011"], CancellationToken.None));
         Assert.Equal(("2000011", "1000001", "2000001", "Harbor Run", "Dockworks"),
             (place.PlaceId, place.Game!.UniverseId, place.Game.RootPlaceId, place.Game.Name, place.Game.Creator));
         Assert.Null(Assert.Single(await catalog.Resolve(["9999999"], CancellationToken.None)).Game);
-        for (var wait = 0; wait < 100 && (await catalog.Get(["1000001"], CancellationToken.None))[0].Thumbnail is null; wait++)
+        for (var wait = 0; wait < 100 && ((await catalog.Get(["1000001"], CancellationToken.None))[0].Thumbnail is null || Heard() < 2); wait++)
             await Task.Delay(100);
         lock (changed) Assert.Equal(["1000001", "1000001"], changed);
 
