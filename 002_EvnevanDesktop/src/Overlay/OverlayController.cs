@@ -109,7 +109,7 @@ public sealed class OverlayController : IDisposable
     {
         if (live)
         {
-            if (session == sessionId) return null;
+            if (session == sessionId && universe == universeId) return null;
             (session, universe) = (sessionId, universeId);
             if (!preferences.OpenWithGame || state.Open || !state.Available) return null;
             if (GuideOfGame() is not { } guide) return null;
