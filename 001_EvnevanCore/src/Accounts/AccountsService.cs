@@ -69,7 +69,7 @@ public sealed class AccountsService
     {
         if (AvatarRules.IsUserId(userId) && Keep(userId, at, old => old is null
                 ? new AccountRecord(userId, "", "", "", at, at, null, null)
-                : old with { LastSeenAt = old.LastSeenAt is { } last && last > at ? last : at }))
+                : old with { FirstSeenAt = old.FirstSeenAt ?? at, LastSeenAt = old.LastSeenAt is { } last && last > at ? last : at }))
             Announce();
     }
 

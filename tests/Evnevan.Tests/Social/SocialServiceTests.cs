@@ -39,6 +39,7 @@ public sealed class SocialServiceTests : IDisposable
             Workspace = _ => Task.FromResult(new WorkspaceFacts([new LibraryGame("4924922222", "606", "Brookhaven", true, "2026-12-01T00:00:00.000Z")], null)),
             WindowVisible = () => true,
         },
+        DownloadAvatar = new Evnevan.Core.Games.RobloxPublicApi(standIns.Handler(), "0.0.0").DownloadImageAsync,
     });
 
     private static async Task<SocialStatus> SignInAsync(SocialService service) =>
@@ -70,6 +71,10 @@ public sealed class SocialServiceTests : IDisposable
 
         var lists = (FriendLists)(await service.DispatchAsync("social_friends", Args(), default))!;
         Assert.Equal(["ben-3"], lists.Friends.Select(friend => friend.Id));
+        // The friend's Roblox picture is kept under the public folder and shown from there.
+        var picture = lists.Friends[0].AvatarUrl;
+        Assert.StartsWith("https://evnevan-cache.example/social/avatar-", picture);
+        Assert.True(File.Exists(Path.Combine(root, "public", "social", picture.Split('/')[^1])));
         Assert.Equal(("rq-1", "cai-9", "incoming"), (lists.Requests[0].Id, lists.Requests[0].User.Id, lists.Requests[0].Direction));
 
         lists = (FriendLists)(await service.DispatchAsync("social_friend_answer", Args("""{"id":"rq-1","accept":true}"""), default))!;
