@@ -127,14 +127,14 @@ public sealed class ProtocolRegistration
         foreach (var value in values.AsEnumerable().Reverse())
             if (value.Path != RegisteredApplicationsPath &&
                 (!value.Path.StartsWith(CapabilitiesPath, StringComparison.OrdinalIgnoreCase) || ownsCapabilities) &&
-                (!value.Path.StartsWith(RobloxClassPath, StringComparison.OrdinalIgnoreCase) || ownedClasses.Contains(RobloxClassPath)) &&
+                (!Under(value.Path, RobloxClassPath) || ownedClasses.Contains(RobloxClassPath)) &&
                 (!value.Path.StartsWith(RobloxPlayerClassPath, StringComparison.OrdinalIgnoreCase) || ownedClasses.Contains(RobloxPlayerClassPath)))
                 changed |= DeleteIfEquals(value);
         // DeleteKeyIfEmpty leaves any key that still holds values, so keys shared with other
         // handlers survive.
         PruneOwnedKeys(canPrune: path =>
             (ownsCapabilities && path.StartsWith(CapabilitiesPath, StringComparison.OrdinalIgnoreCase)) ||
-            (ownedClasses.Contains(RobloxClassPath) && path.StartsWith(RobloxClassPath, StringComparison.OrdinalIgnoreCase)) ||
+            (ownedClasses.Contains(RobloxClassPath) && Under(path, RobloxClassPath)) ||
             (ownedClasses.Contains(RobloxPlayerClassPath) && path.StartsWith(RobloxPlayerClassPath, StringComparison.OrdinalIgnoreCase)));
         if (changed) notifyAssociationsChanged();
         return QueryStatusCore();
@@ -233,6 +233,11 @@ public sealed class ProtocolRegistration
     /// A class additionally needs this installation's exact open command.
     /// </summary>
     private bool IsOwnedClass(string path) => IsOwnedRoot(path) && string.Equals(registry.Read(path + @"\shell\open\command", ""), "\"" + identity.ExecutablePath + "\" \"%1\"", StringComparison.Ordinal);
+    /// <summary>
+    /// The key itself or one below it; a bare prefix would take the player class for the plain one.
+    /// </summary>
+    private static bool Under(string path, string root) =>
+        path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + @"\", StringComparison.OrdinalIgnoreCase);
     private bool DeleteIfEquals(RegistryValue value)
     {
         if (!SameValue(registry.Read(value.Path, value.Name), value.Value, value.Name)) return false;

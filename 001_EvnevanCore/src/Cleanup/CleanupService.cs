@@ -440,7 +440,8 @@ public sealed partial class CleanupService
                 {
                     if (budget.Over())
                     {
-                        return new FileTally(files, bytes);
+                        // A count cut short would read as the folder's size: say it wasn't measured.
+                        throw new InvalidOperationException(Unmeasured);
                     }
                     if (wanted(file))
                     {

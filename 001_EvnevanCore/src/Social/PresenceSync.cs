@@ -154,9 +154,9 @@ public sealed class PresenceSync
         if (pack is null || !SocialJson.IsHexColor(pack.Accent) || !SocialJson.IsHexColor(pack.Base)) return null;
         var accent = pack.Accent.ToUpperInvariant();
         var baseColor = pack.Base.ToUpperInvariant();
-        if (!pack.BuiltIn) return new Flair("custom", null, accent, baseColor);
+        if (pack.BuiltIn) return new Flair(pack.Id, null, accent, baseColor);
         var scene = pack.Scene is not null && SocialJson.Scenes.Contains(pack.Scene) ? pack.Scene : null;
-        return new Flair(pack.Id, SocialJson.IsLine(pack.Name, 40) ? pack.Name : null, accent, baseColor, scene);
+        return new Flair("custom", SocialJson.IsLine(pack.Name, 40) ? pack.Name : null, accent, baseColor, scene);
     }
 
     /// <summary>What the person's share of their activity calls for right now:
@@ -192,7 +192,7 @@ public sealed class PresenceSync
         var ended = EndedId(activity);
         lock (gate)
         {
-            var changed = (openSession is not null && openSession != open)
+            var changed = openSession != open
                 || (ended is not null && ended != endedSession);
             openSession = open;
             if (ended is not null) endedSession = ended;

@@ -194,6 +194,8 @@ internal sealed class OverlaySurface : IOverlaySurface
         if (made is null) return;
         made.ShowAt(at);
         FollowHandle();
+        // Hide took the handle away with the window; it comes back while click-through is on.
+        if (clickThrough) handle?.Show();
     }
 
     public void Hide()

@@ -39,6 +39,8 @@ internal sealed class FrameRateMeter : IDisposable
     private readonly Timer? timer;
     private readonly FrameClock clock = new();
     private readonly object gate = new();
+    // Held while Changed is raised, so a map is published only while it is still the current one.
+    private readonly object raising = new();
 
     private HashSet<int> roblox = [];
     private IReadOnlyDictionary<int, int> rates = new Dictionary<int, int>();
@@ -150,7 +152,7 @@ internal sealed class FrameRateMeter : IDisposable
             rates = next;
         }
 
-        Changed?.Invoke(next);
+        lock (raising) if (ReferenceEquals(Rates, next)) Changed?.Invoke(next);
     }
 
     // Called on the source's thread, thousands of times a second, so it only
@@ -184,7 +186,7 @@ internal sealed class FrameRateMeter : IDisposable
             var cleared = rates;
             // Raised on the pool because StopLocked runs under the lock; the captured map is the
             // one just stored.
-            _ = Task.Run(() => Quietly(() => Changed?.Invoke(cleared)));
+            _ = Task.Run(() => Quietly(() => { lock (raising) if (ReferenceEquals(Rates, cleared)) Changed?.Invoke(cleared); }));
         }
     }
 
