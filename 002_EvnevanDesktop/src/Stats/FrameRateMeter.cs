@@ -39,7 +39,7 @@ internal sealed class FrameRateMeter : IDisposable
     private readonly Timer? timer;
     private readonly FrameClock clock = new();
     private readonly object gate = new();
-    // Held while Changed is raised, so a map is published only while it is still the current one.
+    // Held while Changed is raised.
     private readonly object raising = new();
 
     private HashSet<int> roblox = [];
@@ -152,7 +152,13 @@ internal sealed class FrameRateMeter : IDisposable
             rates = next;
         }
 
-        lock (raising) if (ReferenceEquals(Rates, next)) Changed?.Invoke(next);
+        Publish(next);
+    }
+
+    // Under raising, so a map is published only while it is still the current one.
+    private void Publish(IReadOnlyDictionary<int, int> map)
+    {
+        lock (raising) if (ReferenceEquals(Rates, map)) Changed?.Invoke(map);
     }
 
     // Called on the source's thread, thousands of times a second, so it only
@@ -186,7 +192,7 @@ internal sealed class FrameRateMeter : IDisposable
             var cleared = rates;
             // Raised on the pool because StopLocked runs under the lock; the captured map is the
             // one just stored.
-            _ = Task.Run(() => Quietly(() => { lock (raising) if (ReferenceEquals(Rates, cleared)) Changed?.Invoke(cleared); }));
+            _ = Task.Run(() => Quietly(() => Publish(cleared)));
         }
     }
 
