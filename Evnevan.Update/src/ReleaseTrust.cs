@@ -31,10 +31,10 @@ public static partial class UpdateRuntimeTrust
 
     public static ReleaseTrust? Resolve(Assembly? assembly)
     {
-        Dictionary<string, string?>? m;
-        try { m = assembly?.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false).Cast<AssemblyMetadataAttribute>().Where(a => a.Key.StartsWith("Evnevan.Update.", StringComparison.Ordinal)).ToDictionary(a => a.Key, a => a.Value, StringComparer.Ordinal); }
+        Dictionary<string, string?>? metadata;
+        try { metadata = assembly?.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false).Cast<AssemblyMetadataAttribute>().Where(a => a.Key.StartsWith("Evnevan.Update.", StringComparison.Ordinal)).ToDictionary(a => a.Key, a => a.Value, StringComparer.Ordinal); }
         catch (ArgumentException) { return null; }
-        return Resolve(m);
+        return Resolve(metadata);
     }
 
     private static Uri Required(string name, IReadOnlyDictionary<string, string?> metadata)
