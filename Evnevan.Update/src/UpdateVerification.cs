@@ -92,8 +92,7 @@ public static class ReleaseFeedVerifier
             if (!keys.TryGetValue(ReleaseFeedParser.Text(root, "keyId"), out RSA? key)
                 || !key.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
                 throw new InvalidDataException("Update feed signature is invalid.");
-            VerifiedRelease release = ReleaseFeedParser.Parse(payload, feedUri) with { Feed = envelope.AsSpan().ToArray() };
-            return release;
+            return ReleaseFeedParser.Parse(payload, feedUri) with { Feed = envelope.AsSpan().ToArray() };
         }
         catch (Exception exception) when (exception is JsonException or FormatException or InvalidOperationException
             or CryptographicException or ArgumentException)
