@@ -6,7 +6,7 @@ namespace Evnevan.Update;
 /// <summary>Reads the signed release feed, and holds the high-water mark that keeps an older signed feed from being offered again.</summary>
 public static class UpdateCheck
 {
-    private const int FeedLimit = 32 * 1024;
+    internal const int FeedLimit = 32 * 1024;
 
     /// <summary>GETs the feed (at most 32 KiB) and verifies it with the stamped keys.</summary>
     public static async Task<VerifiedRelease> FetchAsync(Uri feedUri, HttpClient client, IReadOnlyDictionary<string, RSA> keys, CancellationToken token)

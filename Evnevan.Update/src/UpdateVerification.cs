@@ -81,7 +81,7 @@ public static class ReleaseFeedVerifier
 {
     public static VerifiedRelease Verify(byte[] envelope, Uri feedUri, IReadOnlyDictionary<string, RSA> keys)
     {
-        if (envelope is null || envelope.Length > 32 * 1024) throw new InvalidDataException("Update feed is too large or absent.");
+        if (envelope is null || envelope.Length > UpdateCheck.FeedLimit) throw new InvalidDataException("Update feed is too large or absent.");
         try
         {
             using var document = JsonDocument.Parse(envelope);
