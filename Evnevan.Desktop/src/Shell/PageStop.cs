@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace Evnevan.Desktop.Shell;
 
-// { V5-04 } A page goes from showing to stopped at most once. `closed`
+// A page goes from showing to stopped at most once. `closed`
 // completes when the box closes, and also when the box could not be made,
 // so whatever waits on it never blocks forever.
 internal sealed class PageStop

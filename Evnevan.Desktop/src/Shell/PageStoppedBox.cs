@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 
 namespace Evnevan.Desktop.Shell;
 
-// { V5-04 } The modal box shown once the page has stopped.
+// The modal box shown once the page has stopped.
 internal sealed class PageStoppedBox : Window, IPageStoppedBox
 {
     internal PageStoppedBox()

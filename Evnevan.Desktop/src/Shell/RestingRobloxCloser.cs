@@ -8,7 +8,7 @@ using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Shell;
 
-// { V5-04 } When the account stops running a game, and the preference asks
+// When the account stops running a game, and the preference asks
 // for it, closes the Roblox processes left resting between games. It never
 // closes while any process is still not resting.
 internal sealed class RestingRobloxCloser
@@ -138,7 +138,7 @@ internal sealed class RestingRobloxCloser
         }
     }
 
-    // { RB-08 } Closes whatever is resting before a launch and returns how
+    // Closes whatever is resting before a launch and returns how
     // many processes went; any failure counts as none.
     internal async Task<int> BeforeLaunchAsync(CancellationToken token)
     {

@@ -3,7 +3,7 @@ using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Shell;
 
-// { V5-04 } The shared reading of the Roblox processes on this PC that the
+// The shared reading of the Roblox processes on this PC that the
 // desktop host hands out.
 public static class RobloxPresenceHost
 {

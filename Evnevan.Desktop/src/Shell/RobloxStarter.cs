@@ -4,7 +4,7 @@ using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Shell;
 
-// { G2 } Starts Roblox and returns the id of the process that started, if
+// Starts Roblox and returns the id of the process that started, if
 // any.
 public sealed class RobloxStarter
 {

@@ -7,10 +7,10 @@ using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Shell;
 
-// { RB-08 } Closes or lists the main windows of the running Roblox players.
+// Closes or lists the main windows of the running Roblox players.
 public sealed class RobloxWindows
 {
-    // { RB-08 v5.0.39 } The process name of the Roblox player.
+    // The process name of the Roblox player.
     internal const string ProcessName = "RobloxPlayerBeta";
 
     private readonly Func<IReadOnlyList<IPlayer>> list;

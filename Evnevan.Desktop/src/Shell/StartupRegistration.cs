@@ -9,7 +9,7 @@ using Evnevan.Desktop.Rpc;
 
 namespace Evnevan.Desktop.Shell;
 
-// { D-09 } The one place Windows' Run key is read or written, kept in step
+// The one place Windows' Run key is read or written, kept in step
 // with the start-with-Windows preference.
 public sealed partial class StartupRegistration
 {

@@ -3,7 +3,7 @@ using System.Windows.Threading;
 
 namespace Evnevan.Desktop.Shell;
 
-// { V5-04 } Passes a notice to the tray icon on the dispatcher that owns it.
+// Passes a notice to the tray icon on the dispatcher that owns it.
 internal sealed class TraySurface : INotificationSurface
 {
     private readonly TrayIcon tray;

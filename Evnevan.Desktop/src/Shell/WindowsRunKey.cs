@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 namespace Evnevan.Desktop.Shell;
 
-// { D-09 } The one reader and writer of the current user's Run key.
+// The one reader and writer of the current user's Run key.
 internal sealed class WindowsRunKey : IStartupRegistry
 {
     internal const string KeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
