@@ -116,14 +116,14 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
                 Zero(log, LogFileSize);
                 // Kept until Stop, which frees it only after the reader has ended.
                 loggerName = Marshal.StringToHGlobalUni(SessionName);
-                Marshal.WriteIntPtr(log, 8, loggerName);
+                Marshal.WriteIntPtr(log, LogLoggerName, loggerName);
                 // Without the raw-timestamp mode, time stamps arrive converted to 100 ns units,
                 // the scale FrameRateMath counts in. Offsets 8, 28 and 424 are LogLoggerName,
                 // LogProcessTraceMode and LogEventRecordCallback.
-                Marshal.WriteInt32(log, 28, (int)(PROCESS_TRACE_MODE_REAL_TIME | PROCESS_TRACE_MODE_EVENT_RECORD));
+                Marshal.WriteInt32(log, LogProcessTraceMode, (int)(PROCESS_TRACE_MODE_REAL_TIME | PROCESS_TRACE_MODE_EVENT_RECORD));
                 // The delegate lives in a field for the object's lifetime, so this function
                 // pointer stays valid while the reader calls it.
-                Marshal.WriteIntPtr(log, 424, Marshal.GetFunctionPointerForDelegate(callback));
+                Marshal.WriteIntPtr(log, LogEventRecordCallback, Marshal.GetFunctionPointerForDelegate(callback));
                 trace = OpenTraceW(log);
             }
             finally
@@ -230,12 +230,12 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
     {
         // Offset 40 is the event id; 12, 16 and 24 below are RecordProcessId, RecordTimeStamp and
         // RecordProviderId.
-        var opcode = (ushort)Marshal.ReadInt16(record, 40);
+        var opcode = (ushort)Marshal.ReadInt16(record, RecordEventId);
         if (opcode is not (DxgiPresentStart or DxgKrnlPresentInfo))
             return null;
 
         var provider = new byte[16];
-        Marshal.Copy(record + 24, provider, 0, 16);
+        Marshal.Copy(record + RecordProviderId, provider, 0, 16);
         var guid = new Guid(provider);
         // Event ids belong to their provider, so each id is accepted only from its own provider.
         var kind = opcode == DxgiPresentStart && guid == DxgiProvider ? PresentKind.Dxgi
@@ -244,7 +244,7 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
         if (kind is not { } present)
             return null;
 
-        return new PresentEvent(Marshal.ReadInt32(record, 12), Marshal.ReadInt64(record, 16), present);
+        return new PresentEvent(Marshal.ReadInt32(record, RecordProcessId), Marshal.ReadInt64(record, RecordTimeStamp), present);
     }
 
     // The managed callback must not throw back into the native caller.
@@ -269,20 +269,20 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
         try
         {
             Zero(buffer, size);
-            Marshal.WriteInt32(buffer, 0, size);                        // Wnode.BufferSize
+            Marshal.WriteInt32(buffer, WnodeBufferSize, size);          // Wnode.BufferSize
             // Offset 24 is the Wnode GUID, a fresh one for each start.
-            Marshal.Copy(Guid.NewGuid().ToByteArray(), 0, buffer + 24, 16);
+            Marshal.Copy(Guid.NewGuid().ToByteArray(), 0, buffer + WnodeGuid, 16);
             // 1 selects the performance-counter clock for the session's time stamps.
-            Marshal.WriteInt32(buffer, 40, 1);                          // Wnode.ClientContext
-            Marshal.WriteInt32(buffer, 44, (int)WNODE_FLAG_TRACED_GUID);
+            Marshal.WriteInt32(buffer, WnodeClientContext, 1);          // Wnode.ClientContext
+            Marshal.WriteInt32(buffer, WnodeFlags, (int)WNODE_FLAG_TRACED_GUID);
             Marshal.WriteInt32(buffer, PropBufferSize, 64);             // BufferSize, KB
-            Marshal.WriteInt32(buffer, 52, 4);                          // MinimumBuffers
-            Marshal.WriteInt32(buffer, 56, 16);                         // MaximumBuffers
-            Marshal.WriteInt32(buffer, 64, (int)EVENT_TRACE_REAL_TIME_MODE);
-            Marshal.WriteInt32(buffer, 68, 1);                          // FlushTimer, seconds
+            Marshal.WriteInt32(buffer, PropMinimumBuffers, 4);          // MinimumBuffers
+            Marshal.WriteInt32(buffer, PropMaximumBuffers, 16);         // MaximumBuffers
+            Marshal.WriteInt32(buffer, PropLogFileMode, (int)EVENT_TRACE_REAL_TIME_MODE);
+            Marshal.WriteInt32(buffer, PropFlushTimer, 1);              // FlushTimer, seconds
             // 116 is PropLoggerNameOffset, where StartTraceW writes the session name back into the
             // buffer.
-            Marshal.WriteInt32(buffer, 116, PropertiesSize);            // LoggerNameOffset
+            Marshal.WriteInt32(buffer, PropLoggerNameOffset, PropertiesSize); // LoggerNameOffset
             return StartTraceW(out handle, SessionName, buffer);
         }
         finally { Marshal.FreeHGlobal(buffer); }
@@ -296,8 +296,8 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
         try
         {
             Zero(buffer, size);
-            Marshal.WriteInt32(buffer, 0, size);
-            Marshal.WriteInt32(buffer, 116, PropertiesSize);
+            Marshal.WriteInt32(buffer, WnodeBufferSize, size);
+            Marshal.WriteInt32(buffer, PropLoggerNameOffset, PropertiesSize);
             // Handle 0 with a name stops whichever session has that name; the result is ignored
             // because there may be none.
             ControlTraceW(0, SessionName, buffer, EVENT_TRACE_CONTROL_STOP);
