@@ -146,7 +146,7 @@ public sealed class MarketModule : IRpcModule
 			|| args.EnumerateObject().Count() != 1
 			|| !args.TryGetProperty("universeIds", out JsonElement value)
 			|| value.ValueKind != JsonValueKind.Array
-			|| value.GetArrayLength() > 100
+			|| value.GetArrayLength() > GroupService.MaxUniverses
 		)
 		{
 			throw new ArgumentException("Send a list of at most 100 universe ids.");

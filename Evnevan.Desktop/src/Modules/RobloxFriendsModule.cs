@@ -36,7 +36,7 @@ public sealed class RobloxFriendsModule : IRpcModule
             CacheBaseUrl = RobloxFriendsOptions.DefaultCacheBaseUrl,
             Api = api,
             DownloadHeadshot = live
-                ? async (url, token) => await AvatarModule.SharedApi(context).DownloadPictureAsync(url, 1048576, token)
+                ? async (url, token) => await AvatarModule.SharedApi(context).DownloadPictureAsync(url, RobloxFriendsService.MaxHeadshotBytes, token)
                     ?? throw new RobloxApiException("Roblox sent an answer Evnevan could not read.")
                 : null,
             ActiveAccount = () => accounts.Active?.UserId,

@@ -200,7 +200,7 @@ internal static class WindowLifecycle
         times.Add(now);
 
         // Keeps the latest three, the most TryReadRestarted accepts.
-        var kept = times.ToArray()[^Math.Min(3, times.Count)..];
+        var kept = times.ToArray()[^Math.Min(MaxRestarts, times.Count)..];
         // The replacement gets exactly one restart switch and no activation from this launch.
         var next = arguments
             .Where(argument =>
