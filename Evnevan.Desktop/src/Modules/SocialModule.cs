@@ -40,7 +40,7 @@ public sealed class SocialModule : IRpcModule
         var service = Service(context);
         return service is null
             ? SocialService.UnavailableAsync(method, args)
-            : Task.Run(() => (Task<object?>)service.DispatchAsync(method, args, call.Cancellation));
+            : Task.Run(() => service.DispatchAsync(method, args, call.Cancellation));
     }
 
     private static SocialService Create(HostContext context)

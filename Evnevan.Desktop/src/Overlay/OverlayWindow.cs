@@ -73,7 +73,7 @@ public partial class OverlayWindow : Window
             // there still reach the window and Hook.
             control = new WebView2 { Margin = new Thickness(Border) };
         }
-        ((Panel)Root).Children.Add(control);
+        Root.Children.Add(control);
         SourceInitialized += (_, _) =>
         {
             hwnd = new WindowInteropHelper(this).Handle;        // measured: null until the window exists
