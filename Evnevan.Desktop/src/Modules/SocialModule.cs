@@ -104,9 +104,9 @@ public sealed class SocialModule : IRpcModule
 
     private static string ProductVersion()
     {
-        var raw = System.Reflection.Assembly.GetEntryAssembly()
+        var assembly = System.Reflection.Assembly.GetEntryAssembly()
             ?? typeof(SocialModule).Assembly;
-        var text = raw.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var text = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0] ?? "";
         // Keep letters, digits, dots, dashes and underscores, at most 40 of them,
         // and fall back when the first one kept is not a letter or digit.
