@@ -230,16 +230,16 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
     {
         // Offset 40 is the event id; 12, 16 and 24 below are RecordProcessId, RecordTimeStamp and
         // RecordProviderId.
-        var opcode = (ushort)Marshal.ReadInt16(record, RecordEventId);
-        if (opcode is not (DxgiPresentStart or DxgKrnlPresentInfo))
+        var eventId = (ushort)Marshal.ReadInt16(record, RecordEventId);
+        if (eventId is not (DxgiPresentStart or DxgKrnlPresentInfo))
             return null;
 
         var provider = new byte[16];
         Marshal.Copy(record + RecordProviderId, provider, 0, 16);
         var guid = new Guid(provider);
         // Event ids belong to their provider, so each id is accepted only from its own provider.
-        var kind = opcode == DxgiPresentStart && guid == DxgiProvider ? PresentKind.Dxgi
-                 : opcode == DxgKrnlPresentInfo && guid == DxgKrnlProvider ? PresentKind.Kernel
+        var kind = eventId == DxgiPresentStart && guid == DxgiProvider ? PresentKind.Dxgi
+                 : eventId == DxgKrnlPresentInfo && guid == DxgKrnlProvider ? PresentKind.Kernel
                  : (PresentKind?)null;
         if (kind is not { } present)
             return null;
@@ -253,8 +253,8 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
         try
         {
             // Stop clears present from another thread; an event arriving after that is dropped.
-            if (Decode(record) is { } events)
-                Volatile.Read(ref present)?.Invoke(events);
+            if (Decode(record) is { } decoded)
+                Volatile.Read(ref present)?.Invoke(decoded);
         }
         catch (Exception) { }
     }
@@ -263,8 +263,8 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
     {
         // Example: "Evnevan frame rate" is 16 characters, 34 bytes with its terminator, so the
         // buffer is 154 bytes with the name right after the properties.
-        var name = (SessionName.Length + 1) * 2;
-        var size = PropertiesSize + name;
+        var nameBytes = (SessionName.Length + 1) * 2;
+        var size = PropertiesSize + nameBytes;
         var buffer = Marshal.AllocHGlobal(size);
         try
         {
