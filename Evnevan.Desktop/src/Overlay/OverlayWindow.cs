@@ -133,8 +133,8 @@ public partial class OverlayWindow : Window
             case WM_NCHITTEST:
                 // The low word is the signed x coordinate. The cast keeps it negative on monitors
                 // left of the primary, so 0xFFF6 becomes -10.
-                var point = unchecked((short)(lParam.ToInt64() & 0xFFFF));
-                var hit = ResizeHitTest(point, unchecked((short)((lParam.ToInt64() >> 16) & 0xFFFF)),
+                var x = unchecked((short)(lParam.ToInt64() & 0xFFFF));
+                var hit = ResizeHitTest(x, unchecked((short)((lParam.ToInt64() >> 16) & 0xFFFF)),
                     PixelBounds, (int)Math.Round(Border * Scale));
                 if (hit != 0) { handled = true; return hit; }
                 break;
