@@ -265,16 +265,16 @@ public partial class App : Application
             // The arguments before the token are read again as a launch of their own. For example,
             // ["--background", token] becomes a restarted Background start.
             var relaunch = args.Take(args.Count - 1).ToArray();
-            var link = relaunch.Any(a =>
+            var relaunched = relaunch.Any(a =>
                 WindowLifecycle.TryReadRestarted(a, out _)
             )
                 ? new StartRequest(StartKind.Invalid)
                 : ReadArguments(relaunch, testMode);
-            if (link.Kind is not (StartKind.Normal or StartKind.Background))
+            if (relaunched.Kind is not (StartKind.Normal or StartKind.Background))
                 // A restart only reopens the app; it never replays a link or
                 // anything else it cannot reopen.
                 return new StartRequest(StartKind.Invalid);
-            return link with { Restarted = true, RestartTimes = restartTimes };
+            return relaunched with { Restarted = true, RestartTimes = restartTimes };
         }
 
         if (args.Count == 0)
