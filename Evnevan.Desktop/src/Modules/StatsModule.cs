@@ -100,8 +100,7 @@ public sealed class StatsModule : IRpcModule
         service.Changed += broadcast.Push;
         service.Joined += (seen, place) =>
         {
-            var notifications = NotificationsModule.Service(context);
-            notifications.ServerJoined(seen, place);
+            NotificationsModule.Service(context).ServerJoined(seen, place);
         };
 
         var activity = ActivityModule.Service(context);

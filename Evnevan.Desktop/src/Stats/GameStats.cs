@@ -204,8 +204,7 @@ internal sealed class GameStatsService : IDisposable
 
         if (joined is not null)
         {
-            var reported = joined;
-            Raise(() => Joined?.Invoke(reported, joinedPlace));
+            Raise(() => Joined?.Invoke(joined, joinedPlace));
         }
     }
 
