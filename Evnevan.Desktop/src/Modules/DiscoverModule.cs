@@ -81,13 +81,13 @@ public sealed class DiscoverModule : IRpcModule
     private static IReadOnlyList<string> MostPlayed(HostContext context)
     {
         var stats = ActivityModule.Service(context).Stats(DateTimeOffset.UtcNow, TimeZoneInfo.Local);
-        var lastPlayed = new List<string>();
+        var mostPlayed = new List<string>();
         // Two games at 600 seconds each are ordered by LastPlayedAt strings compared ordinally,
         // with the later-sorting string first.
-        lastPlayed.AddRange(stats.Games.OrderByDescending(game => game.TotalSeconds)
+        mostPlayed.AddRange(stats.Games.OrderByDescending(game => game.TotalSeconds)
             .ThenByDescending(game => game.LastPlayedAt, StringComparer.Ordinal)
             .Select(game => game.UniverseId));
-        return lastPlayed;
+        return mostPlayed;
     }
 
     public RpcLock LockFor(string method) => RpcLock.None;
