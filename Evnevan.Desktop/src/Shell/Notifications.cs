@@ -247,12 +247,12 @@ public sealed class Notifier
         {
             // With max 5, "abcde" plus a combining accent, then "f", has e ending at index 6, so
             // the clip stops after "abcd".
-            var element = enumerator.ElementIndex + enumerator.GetTextElement().Length;
-            if (element > max)
+            var elementEnd = enumerator.ElementIndex + enumerator.GetTextElement().Length;
+            if (elementEnd > max)
             {
                 break;
             }
-            end = element;
+            end = elementEnd;
         }
 
         // Trimming can shorten the result further, and text whose first element is longer than max
