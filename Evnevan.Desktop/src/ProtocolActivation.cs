@@ -46,7 +46,6 @@ internal static class ProtocolActivation
     internal static bool TryParseActivation(IReadOnlyList<string>? args, out string rawUri)
     {
         rawUri = string.Empty;
-        string value;
         // Exactly one argument of 8 to 8,192 UTF-16 code units is accepted; anything else,
         // including null, is not an activation.
         if (args is not { Count: 1 } || args[0] is not { } candidate ||
@@ -55,40 +54,39 @@ internal static class ProtocolActivation
             return false;
         }
 
-        value = candidate;
-        var separator = value.IndexOf(':');
+        var separator = candidate.IndexOf(':');
         // The scheme before the first colon must be roblox or roblox-player in any case, and at
         // least one character must follow the colon.
-        if (separator < 0 || separator == value.Length - 1 ||
-            (!value.AsSpan(0, separator).Equals("roblox", StringComparison.OrdinalIgnoreCase) &&
-             !value.AsSpan(0, separator).Equals("roblox-player", StringComparison.OrdinalIgnoreCase)))
+        if (separator < 0 || separator == candidate.Length - 1 ||
+            (!candidate.AsSpan(0, separator).Equals("roblox", StringComparison.OrdinalIgnoreCase) &&
+             !candidate.AsSpan(0, separator).Equals("roblox-player", StringComparison.OrdinalIgnoreCase)))
         {
             return false;
         }
 
         // Rejects control characters, double quotes and unpaired surrogates; a surrogate pair is
         // stepped over as one unit.
-        for (var index = 0; index < value.Length; index++)
+        for (var index = 0; index < candidate.Length; index++)
         {
-            var unit = value[index];
+            var unit = candidate[index];
             if (char.IsControl(unit) || unit == '"') return false;
             if (char.IsHighSurrogate(unit))
             {
-                if (++index >= value.Length || !char.IsLowSurrogate(value[index])) return false;
+                if (++index >= candidate.Length || !char.IsLowSurrogate(candidate[index])) return false;
                 continue;
             }
             if (char.IsLowSurrogate(unit)) return false;
             if (unit != '%') continue;
             // Each percent sign needs two hex digits after it, so a trailing "%4" fails.
-            if (index + 2 >= value.Length || !IsHex(value[index + 1]) || !IsHex(value[index + 2])) return false;
+            if (index + 2 >= candidate.Length || !IsHex(candidate[index + 1]) || !IsHex(candidate[index + 2])) return false;
             // Percent escapes may not hide a control byte: "%7F" gives 7 << 4 | 15 = 127 and
             // fails, while "%20" gives 32 and passes.
-            var escaped = HexValue(value[index + 1]) << 4 | HexValue(value[index + 2]);
+            var escaped = HexValue(candidate[index + 1]) << 4 | HexValue(candidate[index + 2]);
             if (escaped <= 31 || escaped == 127) return false;
             index += 2;
         }
 
-        rawUri = value;
+        rawUri = candidate;
         return true;
     }
 
