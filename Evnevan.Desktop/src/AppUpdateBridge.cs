@@ -133,17 +133,17 @@ public sealed class AppUpdateBridge
             var installResult = UpdateResultStore.TryConsume(dataRoot);
             UpdateResultStore.PruneStaging(dataRoot, DateTimeOffset.UtcNow);
             var identity = AppUpdateIdentity.FromCurrentProcess();
-            var portable = identity.Eligible;
+            var installedMode = identity.Eligible;
             var http = ArtifactDownload.CreateHttpClient();
             // Trust may be null. The service then gets no feed URL and an empty key set.
             var trust = UpdateRuntimeTrust.Current;
             return new AppUpdateBridge(
-                new AppUpdateService(trust?.FeedUrl, InstalledVersion, portable, http,
+                new AppUpdateService(trust?.FeedUrl, InstalledVersion, installedMode, http,
                     trust?.FeedKeys ?? new Dictionary<string, System.Security.Cryptography.RSA>(),
                     new ArtifactDownload(http, UpdateRuntimeTrust.DownloadVerifier(trust),
                         new DriveFreeSpaceProbe()),
                     dataRoot: dataRoot,
-                    initialInstallResult: installResult, replayInstallResultToSink: portable),
+                    initialInstallResult: installResult, replayInstallResultToSink: installedMode),
                 identity);
         });
 
