@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Evnevan.Core.Activity;
 using Evnevan.Core.Cosmetics;
-using Evnevan.Core.Reconciler;
 
 namespace Evnevan.Core;
 

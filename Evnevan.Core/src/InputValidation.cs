@@ -1,5 +1,5 @@
 using System.Text.RegularExpressions;
-namespace Evnevan.Core.Reconciler;
+namespace Evnevan.Core;
 
 /// <summary>
 /// Input-validation helpers.
