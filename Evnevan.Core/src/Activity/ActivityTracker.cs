@@ -44,7 +44,7 @@ public sealed partial class ActivityTracker
     }
     private bool SilentAcrossSleep(DateTimeOffset last, DateTimeOffset next)
         => next - last >= SleepGap && sleeps.Exists(sleep => last <= sleep.From + SleepEdge && next >= sleep.Until - SleepEdge);
-    private readonly record struct OnAcrossGap(string PlaceId, string? UniverseId, string? UserId, bool Teleporting);
+    private readonly record struct GameAcrossGap(string PlaceId, string? UniverseId, string? UserId, bool Teleporting);
     private sealed class Leg(string jobId, string placeId, DateTimeOffset joinedAt)
     {
         public string JobId { get; } = jobId;
@@ -80,7 +80,7 @@ public sealed partial class ActivityTracker
         {
             var at = line.Utc;
             var started = line.ProcessStart;
-            OnAcrossGap? game = lastLine is { } last && (Moved(started) || owner.SilentAcrossSleep(last, at))
+            GameAcrossGap? game = lastLine is { } last && (Moved(started) || owner.SilentAcrossSleep(last, at))
                 ? Gap(last, at)
                 : null;
             if (started is not null)
@@ -140,7 +140,7 @@ public sealed partial class ActivityTracker
         }
         private bool Moved(DateTimeOffset? started) =>
             started is { } at && processStart is { } was && (at - was).Duration() >= SleepGap;
-        private OnAcrossGap? Gap(DateTimeOffset last, DateTimeOffset next)
+        private GameAcrossGap? Gap(DateTimeOffset last, DateTimeOffset next)
         {
             canary = null;
             if (leg is { ConnectedAt: null } stale)
@@ -148,8 +148,8 @@ public sealed partial class ActivityTracker
             if (visit is null)
                 return null;
             var tornDown = TornDown();
-            OnAcrossGap? game = tornDown is null && leg is { ConnectedAt: not null } && leftAt is null && transitSince is null
-                ? new OnAcrossGap(visit.PlaceId, visit.UniverseId, visit.UserId, teleporting)
+            GameAcrossGap? game = tornDown is null && leg is { ConnectedAt: not null } && leftAt is null && transitSince is null
+                ? new GameAcrossGap(visit.PlaceId, visit.UniverseId, visit.UserId, teleporting)
                 : null;
             End(transitSince ?? leftAt ?? tornDown ?? last);
             if (game is null && leg?.ConnectedAt is not null)
@@ -157,7 +157,7 @@ public sealed partial class ActivityTracker
             teleporting = false;
             return game;
         }
-        private void GoOn(DateTimeOffset at, OnAcrossGap game)
+        private void GoOn(DateTimeOffset at, GameAcrossGap game)
         {
             if (visit is not null ||
                 leg is not { ConnectedAt: not null } || leftAt is not null || tearingDownAt is { } tore && tore >= at)
