@@ -245,8 +245,8 @@ public sealed class RobloxFriendsApi : IDisposable
                 var wait = turn.Next - clock.UtcNow;
                 if (wait > TimeSpan.Zero) await clock.Delay(wait, cancellation);
                 turn.Next = clock.UtcNow + Spacing;
-                var (short429, body) = await SendAsync(method, uri, content, cancellation);
-                if (!short429) return body!;
+                var (limited, body) = await SendAsync(method, uri, content, cancellation);
+                if (!limited) return body!;
                 if (attempt == Backoff.Count)
                     throw new RobloxApiException("Roblox is limiting requests right now. Try again in a minute.");
                 var backoff = Backoff[attempt];
