@@ -105,7 +105,7 @@ public sealed class PresenceSync
         var played = new Dictionary<string, GamePlaytime>(StringComparer.Ordinal);
         foreach (var entry in stats.Games)
             if (SocialJson.IsRobloxId(entry.UniverseId)) played.TryAdd(entry.UniverseId, entry);
-        var library_ = library
+        var inLibrary = library
             .Where(entry => entry.UniverseId is not null && SocialJson.IsRobloxId(entry.UniverseId))
             .Select(entry => entry.UniverseId)
             .ToHashSet(StringComparer.Ordinal);
@@ -116,7 +116,7 @@ public sealed class PresenceSync
             // uninstalled drops out, the rest move up.
             favorites = sharing.Favorites
                 ? new ListView<FavoriteGame>(chosen
-                    .Where(library_.Contains)
+                    .Where(inLibrary.Contains)
                     .Distinct(StringComparer.Ordinal)
                     .Take(MaxFavorites)
                     .Select(universe => new FavoriteGame(
