@@ -279,7 +279,7 @@ public sealed record PackManifest(
                         if (options.Weather != null) w.WriteString("weather", options.Weather);
                         if (options.Islands != null) w.WriteString("islands", options.Islands);
                         if (options.Motion != null) w.WriteString("motion", options.Motion);
-                        if (options.Stars is { } s2) w.WriteBoolean("stars", s2);
+                        if (options.Stars is { } stars) w.WriteBoolean("stars", stars);
                         w.WriteEndObject();
                     }
                     break;
@@ -289,9 +289,9 @@ public sealed record PackManifest(
                     w.WriteNumber("blur", Finite(i.Blur));
                     w.WriteNumber("dim", Finite(i.Dim));
                     break;
-                case PackSolidBackground x:
+                case PackSolidBackground solid:
                     w.WriteString("kind", "solid");
-                    w.WriteString("color", x.Color);
+                    w.WriteString("color", solid.Color);
                     break;
                 default: throw Invalid("The background kind must be scene, image or solid.");
             }
