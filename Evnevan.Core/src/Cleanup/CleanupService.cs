@@ -32,7 +32,7 @@ public sealed partial class CleanupService
         [
             new FolderItem(RobloxLogsId, "Old Roblox logs",
                 "Log files Roblox wrote more than 3 days ago. Logs in use stay.",
-                options.RobloxLogRoots, 0, (Func<Func<FileInfo, bool>>)OldLogs, onlyWhenPresent: true),
+                options.RobloxLogRoots, 0, OldLogs, onlyWhenPresent: true),
             new FolderItem(RobloxCacheId, "Roblox cache",
                 "Pictures, sounds and models Roblox saved from games. Roblox downloads them again when a game needs them.",
                 options.RobloxCacheRoots, 8,
@@ -54,7 +54,7 @@ public sealed partial class CleanupService
         }
         all.Add(new FolderItem(TemporaryId, "Leftover temporary files",
             "Files Evnevan started writing but never finished.",
-            [options.DataRoot], 4, (Func<Func<FileInfo, bool>>)LeftoverTemporary,
+            [options.DataRoot], 4, LeftoverTemporary,
             enter: static (folder, depth) => depth != 1 || !NotTemporary.Contains(folder.Name)));
         items = all;
     }
