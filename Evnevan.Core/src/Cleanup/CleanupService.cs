@@ -373,8 +373,7 @@ public sealed partial class CleanupService
             {
                 return over = true;
             }
-            Nullable<TimeSpan> last = lastCheck;
-            if (robloxRunning is not null && !(last is { } previous && elapsed - previous < checkEvery))
+            if (robloxRunning is not null && !(lastCheck is { } previous && elapsed - previous < checkEvery))
             {
                 lastCheck = elapsed;
                 return over = robloxRunning();
