@@ -340,9 +340,8 @@ public sealed partial class ThumbnailStore
             ["profiles"] = new JsonObject(state.Profiles.Select(pair => KeyValuePair.Create(pair.Key, (JsonNode?)JsonValue.Create(pair.Value)))),
             ["games"] = new JsonObject(state.Games.Select(pair => KeyValuePair.Create(pair.Key, (JsonNode?)JsonValue.Create(pair.Value)))),
         };
-        JsonObject root = groups;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        WriteFile(path, Encoding.UTF8.GetBytes(root.ToJsonString()));
+        WriteFile(path, Encoding.UTF8.GetBytes(groups.ToJsonString()));
     }
 
     /// <summary>Which of the ids are served under the thumbnails address right now.</summary>
