@@ -216,7 +216,7 @@ public static class PackAssets
             "background.png" or "background.jpg" or "background.webp" => MaxBackgroundBytes,
 
             // A manifest is a few lines of JSON.
-            "manifest.json" => 64 << 10,
+            "manifest.json" => PackManifest.MaxBytes,
 
             _ when SkyFaces.IsPackFile(fileName) => SkyTexture.MaxBytes,
             _ => 0,
