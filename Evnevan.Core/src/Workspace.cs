@@ -23,7 +23,7 @@ internal static class Workspace
             ["launch"] = new JsonObject { ["after"] = "minimize", ["applyProfile"] = false },
         },
         ["selectedProfileId"] = null,
-        ["equippedPackId"] = "nebula",
+        ["equippedPackId"] = CoreService.StockPackId,
         ["library"] = new JsonArray(),
         ["profiles"] = new JsonArray(),
     };
