@@ -87,7 +87,7 @@ public sealed partial class MarketImages
         {
             try
             {
-                // A link cannot redirect the tree (GameImages' rule, again): the image stays on
+                // A link cannot redirect the tree (ImageCache's rule, again): the image stays on
                 // its catalogue page, nothing is cached, and that is all that happens.
                 if (!Directory.Exists(publicRoot) || IsLink(publicRoot))
                 {
