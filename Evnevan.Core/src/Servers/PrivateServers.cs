@@ -109,7 +109,7 @@ public sealed partial class PrivateServers(
     {
         var server = Read().FirstOrDefault(server => server.Id == id) ?? throw new ServersException(GoneMessage);
         return new PrivateServerJoin(server.Id, server.PlaceId,
-            "roblox://placeId=" + server.PlaceId + "&linkCode=" + server.LinkCode);
+            CoreService.PlaceLinkPrefix + server.PlaceId + "&linkCode=" + server.LinkCode);
     }
 
     /// <summary>Notes that the server was just joined.</summary>
