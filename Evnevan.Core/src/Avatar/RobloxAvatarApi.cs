@@ -215,9 +215,7 @@ public sealed partial class RobloxAvatarApi : IDisposable
     {
         if (!AvatarRules.IsUsername(username))
         {
-            throw new ArgumentException(
-                "A Roblox username has 3 to 20 letters or digits and at most one underscore, " +
-                "which cannot start or end it.", nameof(username));
+            throw new ArgumentException(AvatarRules.UsernameRule, nameof(username));
         }
 
         byte[] content = JsonSerializer.SerializeToUtf8Bytes(
@@ -345,8 +343,7 @@ public sealed partial class RobloxAvatarApi : IDisposable
             Sent sent = await SendAsync(HttpMethod.Get, uri, content: null, RobloxCdn.Hosts, maxBytes, "*/*", refused: null, cancellation);
             if (sent.RateLimited)
             {
-                throw new RobloxApiException(
-                    "Roblox is limiting requests right now. Try again in a minute.");
+                throw new RobloxApiException(RateLimitedMessage);
             }
 
             return sent.Body!;
@@ -510,8 +507,7 @@ public sealed partial class RobloxAvatarApi : IDisposable
                 "image/png,image/*;q=0.8", refused: null, cancellation);
             if (sent.RateLimited)
             {
-                throw new RobloxApiException(
-                    "Roblox is limiting requests right now. Try again in a minute.");
+                throw new RobloxApiException(RateLimitedMessage);
             }
 
             return sent.Body!;
