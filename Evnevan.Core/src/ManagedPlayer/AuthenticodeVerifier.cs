@@ -14,7 +14,7 @@ public sealed class AuthenticodeVerifier : IPlayerSignatureVerifier
     public void VerifyRobloxPlayer(string exePath)
     {
         if (!OperatingSystem.IsWindows() || !File.Exists(exePath) ||
-            !Path.GetFileName(exePath).Equals("RobloxPlayerBeta.exe", StringComparison.OrdinalIgnoreCase) ||
+            !Path.GetFileName(exePath).Equals(CoreService.PlayerExecutable, StringComparison.OrdinalIgnoreCase) ||
             (File.GetAttributes(exePath) & FileAttributes.ReparsePoint) != 0)
             throw new InvalidDataException("A trusted Roblox Player executable is required.");
 
