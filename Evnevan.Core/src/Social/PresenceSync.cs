@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Text.Json;
 using Evnevan.Core.Activity;
 
@@ -115,7 +116,7 @@ public sealed class PresenceSync
             // The ten the person chose, in their order; a game they have since
             // uninstalled drops out, the rest move up.
             favorites = sharing.Favorites
-                ? new ListView<FavoriteGame>(chosen
+                ? new ReadOnlyCollection<FavoriteGame>(chosen
                     .Where(inLibrary.Contains)
                     .Distinct(StringComparer.Ordinal)
                     .Take(MaxFavorites)
@@ -128,7 +129,7 @@ public sealed class PresenceSync
             return new SharedGames(favorites, chosenSeconds);
         }
         favorites = sharing.Favorites
-            ? new ListView<FavoriteGame>(library
+            ? new ReadOnlyCollection<FavoriteGame>(library
                 .Where(entry => entry.Favorite && entry.UniverseId is not null && SocialJson.IsRobloxId(entry.UniverseId))
                 .Select(entry => entry.UniverseId)
                 .Distinct(StringComparer.Ordinal)

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -43,7 +44,7 @@ public sealed class ProfileGamesFile
         lock (gate)
         {
             var all = Load().Where(pair => pair.Key != userId).ToList();
-            if (games is not null) all.Add(new KeyValuePair<string, IReadOnlyList<string>>(userId, new ArrayView<string>(games.ToArray())));
+            if (games is not null) all.Add(new KeyValuePair<string, IReadOnlyList<string>>(userId, new ReadOnlyCollection<string>(games.ToArray())));
             var document = new JsonObject();
             foreach (var (id, chosen) in all.TakeLast(MaxAccounts))
                 document[id] = new JsonArray(chosen.Select(universe => JsonValue.Create(universe)).ToArray());
@@ -72,7 +73,7 @@ public sealed class ProfileGamesFile
                 if (!SocialJson.IsEvnevanId(id) || node is not JsonArray array) return [];
                 var games = array.Select(item => item is JsonValue value && value.TryGetValue(out string? game) ? game : null).ToList();
                 if (games.Any(game => game is null)) return [];
-                var chosen = new ListView<string>(games.Select(game => game!).ToList());
+                var chosen = new ReadOnlyCollection<string>(games.Select(game => game!).ToList());
                 if (!IsChoice(chosen) || accounts.Any(pair => pair.Key == id)) return [];
                 accounts.Add(new(id, chosen));
             }

@@ -1,4 +1,5 @@
 using System.Collections.Frozen;
+using System.Collections.ObjectModel;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -381,7 +382,7 @@ public sealed class SocialService : IDisposable
         foreach (var friend in answer.Friends) friends.Add(await PictureAsync(Checked(friend ?? throw Shape()), cancellation));
         var requests = new List<FriendRequest>();
         foreach (var request in answer.Requests) requests.Add(request with { User = await PictureAsync(Checked(request.User), cancellation) });
-        var shown = new FriendLists(new ListView<Friend>(friends), new ListView<FriendRequest>(requests));
+        var shown = new FriendLists(new ReadOnlyCollection<Friend>(friends), new ReadOnlyCollection<FriendRequest>(requests));
         FriendLists? before;
         string? userId;
         lock (gate)
