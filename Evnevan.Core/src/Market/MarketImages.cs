@@ -165,8 +165,8 @@ public sealed partial class MarketImages
             return;
         }
         foreach (var (key, info) in files
-            .Select(pair => (pair.Key, new FileInfo(Path.Combine(folder, pair.Value))))
-            .OrderBy(entry => entry.Item2.Exists ? entry.Item2.LastWriteTimeUtc : DateTime.MinValue)
+            .Select(pair => (pair.Key, Info: new FileInfo(Path.Combine(folder, pair.Value))))
+            .OrderBy(entry => entry.Info.Exists ? entry.Info.LastWriteTimeUtc : DateTime.MinValue)
             .Take(files.Count - maxFiles)
             .ToList())
         {

@@ -43,7 +43,7 @@ public sealed partial class PrivateServers(
     }
 
     /// <summary>Place id, link code and name from <c>{"link": share link, "name": name}</c>.</summary>
-    public static (string, string, string) AddArgs(JsonElement args)
+    public static (string PlaceId, string LinkCode, string Name) AddArgs(JsonElement args)
     {
         var values = Strings(args, "Send the server's link and a name.", ["link", "name"], []);
         var link = values["link"].Trim();
@@ -56,7 +56,7 @@ public sealed partial class PrivateServers(
     }
 
     /// <summary>Id and new name from <c>{"id": id, "name": name}</c>.</summary>
-    public static (string, string) RenameArgs(JsonElement args)
+    public static (string Id, string Name) RenameArgs(JsonElement args)
     {
         var values = Strings(args, "Send the server's id and its new name.", ["id", "name"], []);
         return (Id(values["id"]), Name(values["name"]));

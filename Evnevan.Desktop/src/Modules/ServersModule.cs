@@ -47,10 +47,10 @@ public sealed class ServersModule(HostContext context) : IRpcModule
                 return await Task.Run(() => servers.List(universeId));
             case "servers_add":
                 var added = PrivateServers.AddArgs(args);
-                return await Task.Run(() => servers.AddAsync(added.Item1, added.Item2, added.Item3, call.Cancellation));
+                return await Task.Run(() => servers.AddAsync(added.PlaceId, added.LinkCode, added.Name, call.Cancellation));
             case "servers_rename":
                 var renamed = PrivateServers.RenameArgs(args);
-                return await Task.Run(() => servers.Rename(renamed.Item1, renamed.Item2));
+                return await Task.Run(() => servers.Rename(renamed.Id, renamed.Name));
             case "servers_delete":
                 var deleted = PrivateServers.DeleteArgs(args);
                 await Task.Run(() => servers.Delete(deleted));
