@@ -10,9 +10,9 @@ namespace Evnevan.Core.Avatar
 {
     public sealed record AvatarSettingsAnswer(bool Show, string Username, bool Available)
     {
-        public static AvatarSettingsAnswer Of(AvatarSettings settings, bool showInTaskbarSupported) =>
+        public static AvatarSettingsAnswer Of(AvatarSettings settings, bool available) =>
             settings is not null
-                ? new(settings.Show, settings.Username, showInTaskbarSupported)
+                ? new(settings.Show, settings.Username, available)
                 : throw new ArgumentNullException(nameof(settings));
     }
 

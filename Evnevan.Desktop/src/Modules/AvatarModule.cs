@@ -111,7 +111,7 @@ public sealed class AvatarModule : IRpcModule
     }
 
     private static AvatarSettingsAnswer Answer(AvatarSettings settings) =>
-        AvatarSettingsAnswer.Of(settings, showInTaskbarSupported: true);
+        AvatarSettingsAnswer.Of(settings, available: true);
 
     /// <summary>Whether to touch Roblox and the network at all.</summary>
     internal static bool Live(HostContext context) => !context.FixtureMode;
