@@ -151,7 +151,7 @@ public sealed class ActivityService
     private TrackedSession? Playing() => tracker.Open.MaxBy(session => session.StartedAt);
 
     private ServerSeen? CurrentServer() =>
-        Playing() is { } session && tracker.ServerOf(session.Id) is { } at
-            ? new ServerSeen(session.Id, session.PlaceId!, session.UniverseId!, at)
+        Playing() is { } session && tracker.ServerOf(session.Id) is { } gameServer
+            ? new ServerSeen(session.Id, session.PlaceId!, session.UniverseId!, gameServer)
             : null;
 }
