@@ -98,11 +98,11 @@ public static class RobloxServerPlaces
         var number = server.Number;
         ServerPlace? place = null;
         uint mask = 0;
-        foreach (var (network, m, p) in Table.Value)
-            if ((number & m) == network && (place is null || m > mask))
+        foreach (var (network, entryMask, entryPlace) in Table.Value)
+            if ((number & entryMask) == network && (place is null || entryMask > mask))
             {
-                mask = m;
-                place = p;
+                mask = entryMask;
+                place = entryPlace;
             }
         return place;
     }
