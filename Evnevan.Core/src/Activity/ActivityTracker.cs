@@ -134,7 +134,7 @@ public sealed partial class ActivityTracker
         public void Exit()
         {
             leg = null;
-            if (visit is not { } session)
+            if (visit is null)
                 return;
             End(transitSince ?? leftAt ?? TornDown() ?? lastLine ?? visit.StartedAt);
         }
