@@ -229,8 +229,7 @@ public sealed partial class CleanupService
     // Only logs, and only where nothing is writing or following one right now.
     private Func<FileInfo, bool> OldLogs()
     {
-        DateTimeOffset now = options.Clock();
-        DateTime cutoff = now.UtcDateTime - LogAge;
+        DateTime cutoff = options.Clock().UtcDateTime - LogAge;
         HashSet<string> tailed;
         try
         {
@@ -351,7 +350,7 @@ public sealed partial class CleanupService
 
     private sealed class Budget
     {
-        private Nullable<TimeSpan> lastCheck;
+        private TimeSpan? lastCheck;
         private bool over;
 
         public Budget(TimeSpan limit, Func<bool>? robloxRunning, TimeSpan checkEvery)
