@@ -804,9 +804,8 @@ public sealed partial class RobloxAvatarApi : IDisposable
     /// </summary>
     private static bool IsAccountName(string name)
     {
-        int length = name.Length;
         // Accepts 1 to 32 ASCII letters, digits or underscores.
-        return length is >= 1 and <= 32 && name.All(static ch => char.IsAsciiLetterOrDigit(ch) || ch == '_');
+        return name.Length is >= 1 and <= 32 && name.All(static ch => char.IsAsciiLetterOrDigit(ch) || ch == '_');
     }
 
     private static string? Text(JsonElement element)
