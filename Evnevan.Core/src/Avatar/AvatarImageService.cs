@@ -93,7 +93,7 @@ public sealed class AvatarImageService
         byte[] png = await api.DownloadPictureAsync(state.ImageUrl, MaxPictureBytes, cancellation);
         if (ImageCache.Detect(png) != ImageFormat.Png)
         {
-            throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+            throw new RobloxApiException(RobloxPublicApi.UnreadableMessage);
         }
 
         Directory.CreateDirectory(folder);

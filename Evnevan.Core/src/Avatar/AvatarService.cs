@@ -207,5 +207,5 @@ public sealed class AvatarService
         }
     }
 
-    private static RobloxApiException Unreadable() => new("Roblox sent an answer Evnevan could not read.");
+    private static RobloxApiException Unreadable() => new(RobloxPublicApi.UnreadableMessage);
 }

@@ -70,11 +70,11 @@ public sealed partial class RobloxAvatarApi
         }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
         {
-            throw new RobloxApiException("Roblox did not answer in time.");
+            throw new RobloxApiException(RobloxPublicApi.TimeoutMessage);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException)
         {
-            throw new RobloxApiException("Could not reach Roblox.");
+            throw new RobloxApiException(RobloxPublicApi.UnreachableMessage);
         }
     }
 }

@@ -853,7 +853,7 @@ public sealed partial class RobloxAvatarApi : IDisposable
     }
 
     private static RobloxApiException Unexpected()
-        => new("Roblox sent an answer Evnevan could not read.");
+        => new(RobloxPublicApi.UnreadableMessage);
 
     /// <summary>One outcome of a request: the body, or that it was rate-limited.</summary>
     private readonly record struct Sent(byte[]? Body, bool RateLimited);
