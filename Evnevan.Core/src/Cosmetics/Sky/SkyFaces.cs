@@ -39,13 +39,13 @@ public static class SkyFaces
     /// <summary>The outward direction of the pixel at (<paramref name="x"/>, <paramref name="y"/>) on a face, unit length.</summary>
     public static Vec Direction(int face, double x, double y, int side)
     {
-        var (right, up, away) = Axes[face];
+        var (normal, alongX, alongY) = Axes[face];
         var u = 2.0 * (x + 0.5) / side - 1.0;
         var v = 2.0 * (y + 0.5) / side - 1.0;
-        return (right + (up * u) + (away * v)).Normalized();
+        return (normal + (alongX * u) + (alongY * v)).Normalized();
     }
 
-    private static readonly (Vec Right, Vec Up, Vec Away)[] Axes =
+    private static readonly (Vec Normal, Vec AlongX, Vec AlongY)[] Axes =
     [
         (new Vec(0, 0, 1), new Vec(-1, 0, 0), new Vec(0, -1, 0)),   // bk
         (new Vec(0, -1, 0), new Vec(0, 0, -1), new Vec(1, 0, 0)),   // dn
