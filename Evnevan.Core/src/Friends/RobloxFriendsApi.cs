@@ -198,8 +198,8 @@ public sealed class RobloxFriendsApi : IDisposable
         // state is kept.
         var universe = row.TryGetProperty("universeId", out var universeElement) ? GameId(universeElement) : null;
         var place = row.TryGetProperty("rootPlaceId", out var rootElement) ? GameId(rootElement) : null;
-        var lead = row.TryGetProperty("placeId", out var placeElement) ? GameId(placeElement) : null;
-        place ??= lead;
+        var current = row.TryGetProperty("placeId", out var placeElement) ? GameId(placeElement) : null;
+        place ??= current;
         if (universe is null || place is null || !GameIds.IsPlaceId(place)) return new FriendPresence(serverState, null, null);
         return new FriendPresence(serverState, place, universe);
     }
