@@ -248,7 +248,7 @@ public sealed class RobloxFriendsApi : IDisposable
                 var (limited, body) = await SendAsync(method, uri, content, cancellation);
                 if (!limited) return body!;
                 if (attempt == Backoff.Count)
-                    throw new RobloxApiException("Roblox is limiting requests right now. Try again in a minute.");
+                    throw new RobloxApiException(RobloxPublicApi.LimitedMessage);
                 var backoff = Backoff[attempt];
                 await clock.Delay(backoff + backoff * (Jitter * Math.Clamp(random(), 0d, 1d)), cancellation);
             }
@@ -283,11 +283,11 @@ public sealed class RobloxFriendsApi : IDisposable
         }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
         {
-            throw new RobloxApiException("Roblox did not answer in time.");
+            throw new RobloxApiException(RobloxPublicApi.TimeoutMessage);
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException)
         {
-            throw new RobloxApiException("Could not reach Roblox.");
+            throw new RobloxApiException(RobloxPublicApi.UnreachableMessage);
         }
     }
 
@@ -356,7 +356,7 @@ public sealed class RobloxFriendsApi : IDisposable
         name.Length >= 1 && name.Length <= 32 && name.All(static ch => char.IsAsciiLetterOrDigit(ch) || ch is '_');
 
     /// <summary>Carries nothing from the answer it failed to read.</summary>
-    private static RobloxApiException Unexpected() => new("Roblox sent an answer Evnevan could not read.");
+    private static RobloxApiException Unexpected() => new(RobloxPublicApi.UnreadableMessage);
 
     public void Dispose()
     {
