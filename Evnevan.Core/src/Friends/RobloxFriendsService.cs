@@ -159,7 +159,7 @@ public sealed class RobloxFriendsService : IDisposable
             var found = await api.PresenceAsync(listed.FriendIds, cancellation);
             bool askMarks;
             lock (gate) askMarks = marksDue || force;
-            var evnevan = askMarks && options.EvnevanMarks is { } ask
+            var newMarks = askMarks && options.EvnevanMarks is { } ask
                 ? (await ask(active, listed.FriendIds, cancellation)).ToDictionary(mark => mark.RobloxUserId, EvnevanMark.Of, StringComparer.Ordinal)
                 : null;
             lock (gate)
@@ -167,7 +167,7 @@ public sealed class RobloxFriendsService : IDisposable
                 presence = new Dictionary<string, FriendPresence>(found, StringComparer.Ordinal);
                 presenceAt = clock.UtcNow.ToString("O");
                 if (askMarks) marksDue = false;
-                if (evnevan is not null) marks = evnevan;
+                if (newMarks is not null) marks = newMarks;
                 error = null;
             }
         }
