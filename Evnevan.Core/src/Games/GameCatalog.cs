@@ -174,8 +174,8 @@ public sealed class GameCatalog
                 var thumbnail = entry.Game.Thumbnail ?? await StoreAsync("thumb-" + id, entry.ThumbnailSource);
                 lock (gate)
                 {
-                    if (saved.Games.GetValueOrDefault(id) is not { } now || (now.Game.Icon == icon && now.Game.Thumbnail == thumbnail)) continue;
-                    saved.Games[id] = now with { Game = now.Game with { Icon = icon, Thumbnail = thumbnail } };
+                    if (saved.Games.GetValueOrDefault(id) is not { } current || (current.Game.Icon == icon && current.Game.Thumbnail == thumbnail)) continue;
+                    saved.Games[id] = current with { Game = current.Game with { Icon = icon, Thumbnail = thumbnail } };
                     Save();
                 }
                 landed.Add(id);
