@@ -114,7 +114,7 @@ public sealed partial class GuidesService : IDisposable
             new Dictionary<string, bool>(), [], [], null, Linked(fields), now, now);
         lock (gate)
         {
-            Full();
+            ThrowIfFull();
             Save(new StoredGuide(guide, TrelloSync.None));
         }
         return guide;
@@ -126,7 +126,7 @@ public sealed partial class GuidesService : IDisposable
         var linked = Linked(fields);
         lock (gate)
         {
-            Full();
+            ThrowIfFull();
         }
         var id = NewId();
         var board = await WithBudgetAsync(async budget =>
@@ -370,7 +370,7 @@ public sealed partial class GuidesService : IDisposable
         board.Cards.Where(card => card.CoverUrl.Length > 0)
             .Select(card => TrelloCoverCache.CoverId(card.CoverUrl)).Distinct().ToArray());
 
-    private void Full()
+    private void ThrowIfFull()
     {
         if (Index().Count >= MaxGuides)
         {
