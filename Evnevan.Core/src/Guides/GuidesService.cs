@@ -451,14 +451,14 @@ public sealed partial class GuidesService : IDisposable
 
     private static string[] Linked(Dictionary<string, JsonElement> fields)
     {
-        if (!fields.TryGetValue("universeId", out var one) && !fields.TryGetValue("linkedUniverseIds", out one))
+        if (!fields.TryGetValue("universeId", out var given) && !fields.TryGetValue("linkedUniverseIds", out given))
         {
             return [];
         }
-        string[] ids = one.ValueKind switch
+        string[] ids = given.ValueKind switch
         {
-            JsonValueKind.String => [one.GetString()!],
-            JsonValueKind.Array => Strings(one, MaxLinks),
+            JsonValueKind.String => [given.GetString()!],
+            JsonValueKind.Array => Strings(given, MaxLinks),
             _ => [""],
         };
         return ids.All(GameIds.IsUniverseId)
