@@ -131,11 +131,10 @@ public sealed class DesktopNotifications
                 foreach (var game in await sources.Games(batch, sources.Lifetime))
                     names.TryAdd(game.UniverseId, game.Name);
         }
-        catch (Exception error)
+        catch (Exception)
         {
             // A failed lookup keeps whatever names were already found. Starts without a name get
             // no toast.
-            _ = error;
         }
         foreach (var start in starts)
         {
@@ -202,7 +201,7 @@ public sealed class DesktopNotifications
     {
         DateTimeOffset next;
         try { next = FirstCheck(sources.Now(), Updates.CheckedAt); }
-        catch (Exception error) { _ = error; next = sources.Now() + FirstCheckAfter; }
+        catch (Exception) { next = sources.Now() + FirstCheckAfter; }
         while (!lifetime.IsCancellationRequested)
         {
             var wait = next - sources.Now();
@@ -222,9 +221,8 @@ public sealed class DesktopNotifications
             }
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
             { break; }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
                 // After a failure the next check comes after RetryAfter (10 minutes) rather than a
                 // full interval.
                 next = sources.Now() + RetryAfter;
@@ -277,9 +275,8 @@ public sealed class DesktopNotifications
                 var games = await sources.Games([universe], sources.Lifetime);
                 name = games.FirstOrDefault(game => game.UniverseId == universe)?.Name;
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                _ = error;
             }
         // The setting is checked again after the lookup, because it may have been switched off
         // meanwhile.
@@ -327,7 +324,7 @@ public sealed class DesktopNotifications
             // After a successful move there is nothing left to delete. Delete errors are swallowed
             // so the original failure is the one that propagates.
             try { if (File.Exists(temporary)) File.Delete(temporary); }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { _ = error; }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
         }
     }
 
