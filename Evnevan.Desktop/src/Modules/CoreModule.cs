@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using Evnevan.Core;
 using Evnevan.Core.Servers;
 using Evnevan.Desktop.Rpc;
 using Evnevan.Desktop.Shell;
@@ -283,7 +284,7 @@ public sealed class CoreModule(HostContext context) : IRpcModule
         }
         // The file must exist when this runs. The name match ignores case, so
         // "robloxplayerbeta.exe" passes.
-        if (!useShellExecute && (!Path.IsPathFullyQualified(executable) || !File.Exists(executable) || !Path.GetFileName(executable).Equals("RobloxPlayerBeta.exe", StringComparison.OrdinalIgnoreCase)))
+        if (!useShellExecute && (!Path.IsPathFullyQualified(executable) || !File.Exists(executable) || !Path.GetFileName(executable).Equals(CoreService.PlayerExecutable, StringComparison.OrdinalIgnoreCase)))
         {
             throw new ArgumentException("The selected Roblox installation cannot be launched. Refresh installation discovery.");
         }
