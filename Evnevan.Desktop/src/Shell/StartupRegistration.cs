@@ -39,7 +39,7 @@ public sealed partial class StartupRegistration
     /// The path is quoted so one with spaces stays a single token. For example: "C:\Program
     /// Files\App\app.exe" --background.
     /// </summary>
-    public string Command => "\"" + executable + "\" --background";
+    public string Command => "\"" + executable + "\" " + BackgroundSwitch;
 
     // Applies the preference once: writes the command when wanted, and when
     // not, removes only a value that names this executable.

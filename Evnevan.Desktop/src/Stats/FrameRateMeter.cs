@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using Evnevan.Desktop.Shell;
 
 namespace Evnevan.Desktop.Stats;
 
@@ -231,7 +232,7 @@ internal sealed class FrameRateMeter : IDisposable
     public static IReadOnlyCollection<int> RobloxProcessIds()
     {
         // Ids are copied out before the Process objects are disposed.
-        var players = Process.GetProcessesByName("RobloxPlayerBeta");
+        var players = Process.GetProcessesByName(RobloxWindows.ProcessName);
         try
         {
             return players.Select(player => player.Id).ToArray();
