@@ -202,8 +202,7 @@ internal sealed class RestingRobloxCloser
             await delay(Every, token);
         }
 
-        var (outcome, _) = await CloseRestingAsync(resting, token);
-        return outcome;
+        return (await CloseRestingAsync(resting, token)).outcome;
     }
 
     private async Task<(Outcome outcome, int gone)> CloseRestingAsync(

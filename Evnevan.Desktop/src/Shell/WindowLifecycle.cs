@@ -109,8 +109,7 @@ internal static class WindowLifecycle
                             frame.Source))
                         .ToList()));
 
-            var pid = HungRenderer(processes, source);
-            if (pid is not { } target)
+            if (HungRenderer(processes, source) is not { } target)
             {
                 return false;
             }

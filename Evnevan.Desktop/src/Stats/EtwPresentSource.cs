@@ -85,8 +85,7 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
             if (reader is not null) return 0;
             present = onPresent;
 
-            int error;
-            error = StartSession(out session);
+            int error = StartSession(out session);
             if (error == ErrorAlreadyExists)
             {
                 // This run holds no handle to the leftover, so it is stopped by name, then one
