@@ -260,8 +260,8 @@ internal sealed class EtwPresentSource : IPresentSource, IDisposable
 
     private static int StartSession(out ulong handle)
     {
-        // Example: "Evnevan frame rate" is 16 characters, 34 bytes with its terminator, so the
-        // buffer is 154 bytes with the name right after the properties.
+        // Example: "Evnevan frame rate" is 18 characters, 38 bytes with its terminator, so the
+        // buffer is 158 bytes with the name right after the properties.
         var nameBytes = (SessionName.Length + 1) * 2;
         var size = PropertiesSize + nameBytes;
         var buffer = Marshal.AllocHGlobal(size);
