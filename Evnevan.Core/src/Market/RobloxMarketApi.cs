@@ -116,7 +116,7 @@ public sealed class RobloxMarketApi : IDisposable
         MarketQuery query, TimeSpan maxWait, CancellationToken cancellation)
     {
         var bytes = await GetAsync(MarketLane.Search, MarketRules.SearchUri(query),
-            maxWait, cancellation) ?? throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+            maxWait, cancellation) ?? throw new RobloxApiException(MarketJson.UnreadableMessage);
         return MarketJson.Search(bytes);
     }
 
@@ -125,7 +125,7 @@ public sealed class RobloxMarketApi : IDisposable
         CancellationToken cancellation)
     {
         if (itemType is not ("Asset" or "Bundle") || !MarketRules.IsId(id))
-            throw new ArgumentException("Send an item type (Asset or Bundle) and its id.");
+            throw new ArgumentException(MarketRules.ItemMessage);
         var uri = new Uri($"https://catalog.roblox.com/v1/catalog/items/{id}/details?itemType={itemType}");
         var bytes = await GetAsync(MarketLane.Details, uri, maxWait, cancellation);
         return bytes is null ? null : MarketJson.Details(bytes, itemType, id);
@@ -160,7 +160,7 @@ public sealed class RobloxMarketApi : IDisposable
                 _ => throw new ArgumentException("Unknown thumbnail kind.", nameof(kind))
             };
             var bytes = await GetAsync(MarketLane.Thumbnails, uri, Timeout.InfiniteTimeSpan, cancellation)
-                ?? throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+                ?? throw new RobloxApiException(MarketJson.UnreadableMessage);
             foreach (var (key, status) in MarketJson.Thumbnails(bytes, batch.ToHashSet(StringComparer.Ordinal)))
                 found.TryAdd(key, status);
         }
@@ -178,7 +178,7 @@ public sealed class RobloxMarketApi : IDisposable
             var bytes = await GetAsync(MarketLane.Games,
                 new Uri("https://games.roblox.com/v1/games?universeIds=" + string.Join(',', batch)),
                 Timeout.InfiniteTimeSpan, cancellation)
-                ?? throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+                ?? throw new RobloxApiException(MarketJson.UnreadableMessage);
             foreach (var (key, creator) in MarketJson.Creators(bytes, batch.ToHashSet(StringComparer.Ordinal)))
                 found.TryAdd(key, creator);
         }
@@ -189,7 +189,7 @@ public sealed class RobloxMarketApi : IDisposable
     public async Task<byte[]> DownloadImageAsync(string url, CancellationToken cancellation)
     {
         if (!RobloxPublicApi.TryImageUri(url, out var uri))
-            throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+            throw new RobloxApiException(MarketJson.UnreadableMessage);
         await downloads.WaitAsync(cancellation);
         try
         {
@@ -199,8 +199,8 @@ public sealed class RobloxMarketApi : IDisposable
             {
                 200 => bytes,
                 429 => throw new RobloxApiException(
-                    "Roblox is limiting requests right now. Try again in a minute."),
-                _ => throw new RobloxApiException("Roblox sent an answer Evnevan could not read.")
+                    RobloxPublicApi.LimitedMessage),
+                _ => throw new RobloxApiException(MarketJson.UnreadableMessage)
             };
         }
         finally { downloads.Release(); }
@@ -251,7 +251,7 @@ public sealed class RobloxMarketApi : IDisposable
                     lane.Hold(clock.UtcNow + hold);
                     throw lane.Limited(hold);
                 }
-                default: throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+                default: throw new RobloxApiException(MarketJson.UnreadableMessage);
             }
         }
         finally { lane.Gate.Release(); }
@@ -270,7 +270,7 @@ public sealed class RobloxMarketApi : IDisposable
         for (var hop = 0; hop <= MaxRedirects; hop++)
         {
             if (!IsAllowed(uri, hosts))
-                throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+                throw new RobloxApiException(MarketJson.UnreadableMessage);
             using var request = new HttpRequestMessage(HttpMethod.Get, uri);
             request.Headers.TryAddWithoutValidation("User-Agent", userAgent);
             request.Headers.TryAddWithoutValidation("Accept", accept);
@@ -282,17 +282,17 @@ public sealed class RobloxMarketApi : IDisposable
             {
                 if (response.Headers.Location is not { } location
                     || !Uri.TryCreate(uri, location, out var next))
-                    throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+                    throw new RobloxApiException(MarketJson.UnreadableMessage);
                 uri = next;
                 continue;
             }
             if (code == (int)HttpStatusCode.TooManyRequests)
                 return (code, [], RetryAfterOf(response));
             if (response.Content.Headers.ContentLength is { } length && length > maxBytes)
-                throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+                throw new RobloxApiException(MarketJson.UnreadableMessage);
             return (code, await ReadAsync(response.Content, maxBytes, linked.Token), null);
         }
-        throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+        throw new RobloxApiException(MarketJson.UnreadableMessage);
     }
 
     // Only the seconds form is read; anything else is left to the default.
@@ -313,7 +313,7 @@ public sealed class RobloxMarketApi : IDisposable
             var read = await stream.ReadAsync(buffer, cancellation);
             if (read == 0) return collected.ToArray();
             if (collected.Length + read > maxBytes)
-                throw new RobloxApiException("Roblox sent an answer Evnevan could not read.");
+                throw new RobloxApiException(MarketJson.UnreadableMessage);
             collected.Write(buffer, 0, read);
         }
     }
