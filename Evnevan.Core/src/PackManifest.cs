@@ -93,9 +93,9 @@ public sealed record PackManifest(
     private static PackLauncherManifest ParseLauncher(JsonElement element)
     {
         var o = Shape(element, "The launcher section", "palette", "background", "font", "sounds");
-        var p = Shape(o["palette"], "The palette", "accent", "base", "tint");
+        var palette = Shape(o["palette"], "The palette", "accent", "base", "tint");
         return new PackLauncherManifest(
-            new PackPalette(Color(p, "accent"), Color(p, "base"), Number(p, "tint", 0, 1, "The palette tint")),
+            new PackPalette(Color(palette, "accent"), Color(palette, "base"), Number(palette, "tint", 0, 1, "The palette tint")),
             ParseBackground(o["background"]),
             Choice(o, "font", UiFonts, "The launcher font"),
             Choice(o, "sounds", SoundSets, "The interface sounds"));
@@ -269,10 +269,10 @@ public sealed record PackManifest(
             w.WriteStartObject("background");
             switch (Launcher.Background)
             {
-                case PackSceneBackground s:
+                case PackSceneBackground scene:
                     w.WriteString("kind", "scene");
-                    w.WriteString("scene", s.Scene);
-                    if (s.Options is { } options && !options.IsEmpty)
+                    w.WriteString("scene", scene.Scene);
+                    if (scene.Options is { } options && !options.IsEmpty)
                     {
                         w.WriteStartObject("options");
                         if (options.Time != null) w.WriteString("time", options.Time);
@@ -283,11 +283,11 @@ public sealed record PackManifest(
                         w.WriteEndObject();
                     }
                     break;
-                case PackImageBackground i:
+                case PackImageBackground image:
                     w.WriteString("kind", "image");
-                    w.WriteString("file", i.File);
-                    w.WriteNumber("blur", Finite(i.Blur));
-                    w.WriteNumber("dim", Finite(i.Dim));
+                    w.WriteString("file", image.File);
+                    w.WriteNumber("blur", Finite(image.Blur));
+                    w.WriteNumber("dim", Finite(image.Dim));
                     break;
                 case PackSolidBackground solid:
                     w.WriteString("kind", "solid");
@@ -310,9 +310,9 @@ public sealed record PackManifest(
                 w.WriteStartObject("sky");
                 switch (sky)
                 {
-                    case PackBuiltInSky b:
+                    case PackBuiltInSky builtIn:
                         w.WriteString("kind", "builtIn");
-                        w.WriteString("sky", b.Sky);
+                        w.WriteString("sky", builtIn.Sky);
                         break;
                     case PackFacesSky:
                         w.WriteString("kind", "faces");
