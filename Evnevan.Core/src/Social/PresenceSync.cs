@@ -305,7 +305,6 @@ public sealed class PresenceSync
         bool watched;
         try { watched = sources.WatchFriends?.Invoke() ?? false; }
         catch (Exception anomaly) when (anomaly is not OperationCanceledException) { watched = false; }
-        bool own;
         lock (gate)
         {
             if (open)
@@ -315,11 +314,10 @@ public sealed class PresenceSync
             }
             else if (!watched || now - watchAt < ListsInterval) return;
             watchAt = now;
-            own = open;
         }
         try
         {
-            if (own) await client.RefreshListsAsync(cancellation);
+            if (open) await client.RefreshListsAsync(cancellation);
             else await client.WatchFriendsAsync(cancellation);
         }
         catch (EvnevanApiException) { }
