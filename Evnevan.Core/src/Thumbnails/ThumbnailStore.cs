@@ -282,11 +282,11 @@ public sealed partial class ThumbnailStore
     /// <summary>The file's own name, taken from the id's value and the actual bytes.</summary>
     private static string Name(string kind, string id, byte[] bytes, ThumbnailShape shape)
     {
-        string head = kind == "profile" ? "profile-" + Hex(Encoding.UTF8.GetBytes(id))[..16] : "game-" + id;
-        return head + "-" + Hex(bytes)[..8] + (shape.Jpeg ? ".jpg" : ".png");
+        string head = kind == "profile" ? "profile-" + HashHex(Encoding.UTF8.GetBytes(id))[..16] : "game-" + id;
+        return head + "-" + HashHex(bytes)[..8] + (shape.Jpeg ? ".jpg" : ".png");
     }
 
-    private static string Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+    private static string HashHex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
     private State Load()
     {
@@ -325,7 +325,7 @@ public sealed partial class ThumbnailStore
                 return;
             }
             if (value is JsonValue scalar && scalar.TryGetValue(out string? name) && (kind == "profile"
-                ? ProfileIdPattern().IsMatch(key) && ProfileFile().IsMatch(name!) && name!.StartsWith("profile-" + Hex(Encoding.UTF8.GetBytes(key))[..16] + "-", StringComparison.Ordinal)
+                ? ProfileIdPattern().IsMatch(key) && ProfileFile().IsMatch(name!) && name!.StartsWith("profile-" + HashHex(Encoding.UTF8.GetBytes(key))[..16] + "-", StringComparison.Ordinal)
                 : GameIds.IsUniverseId(key) && GameFile().IsMatch(name!) && name!.StartsWith("game-" + key + "-", StringComparison.Ordinal)))
             {
                 into[key] = name!;
