@@ -204,8 +204,8 @@ public static class SponsorPictures
         {
             ImageFormat.Png => bytes.Length < 24
                 ? null
-                : ((long)BinaryPrimitives.ReadUInt32BigEndian(bytes[16..]),
-                   (long)BinaryPrimitives.ReadUInt32BigEndian(bytes[20..])),
+                : (BinaryPrimitives.ReadUInt32BigEndian(bytes[16..]),
+                   BinaryPrimitives.ReadUInt32BigEndian(bytes[20..])),
             ImageFormat.Jpeg => JpegSize(bytes),
             ImageFormat.WebP => WebPSize(bytes),
             _ => null,
