@@ -26,7 +26,7 @@ public sealed record PackFacts(
 /// <summary>The workspace as the companion sees it.</summary>
 public sealed record WorkspaceFacts(IReadOnlyList<LibraryGame> Library, PackFacts? EquippedPack)
 {
-    public const string FallbackPackId = "nebula";
+    public const string FallbackPackId = CoreService.StockPackId;
 
     public static WorkspaceFacts From(JsonNode state, JsonNode packs)
     {
