@@ -81,10 +81,9 @@ public sealed partial class CoreService
 
     private JsonNode Bootstrap()
     {
-        JsonNode saved = LoadStateSnapshot();
         return new JsonObject
         {
-            ["state"] = saved,
+            ["state"] = LoadStateSnapshot(),
             ["installations"] = Installations(),
             ["snapshots"] = SnapshotList(),
             ["system"] = new JsonObject
