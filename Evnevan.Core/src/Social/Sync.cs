@@ -74,12 +74,12 @@ public sealed record WorkspaceFacts(IReadOnlyList<LibraryGame> Library, PackFact
                 var builtIn = pack["builtIn"] is JsonValue flag && flag.TryGetValue(out bool stock) && stock;
                 var palette = pack["launcher"]?["palette"];
                 var accent = Text(palette?["accent"]);
-                var shell = Text(palette?["base"]);
+                var baseColor = Text(palette?["base"]);
                 var background = pack["launcher"]?["background"];
                 var scene = Text(background?["kind"]) == "scene" ? Text(background?["scene"]) : null;
                 if (!SocialJson.IsLine(name, 40) || !SocialJson.IsHexColor(accent)
-                    || !SocialJson.IsHexColor(shell)) return null;
-                return new PackFacts(id, name!, builtIn, accent!, shell!,
+                    || !SocialJson.IsHexColor(baseColor)) return null;
+                return new PackFacts(id, name!, builtIn, accent!, baseColor!,
                     scene is not null && SocialJson.Scenes.Contains(scene) ? scene : null);
             }
         }
