@@ -31,10 +31,10 @@ public sealed record WorkspaceFacts(IReadOnlyList<LibraryGame> Library, PackFact
     public static WorkspaceFacts From(JsonNode state, JsonNode packs)
     {
         var library = new List<LibraryGame>();
-        if (state is JsonObject && state["library"] is JsonArray lines)
-            foreach (var line in lines)
+        if (state is JsonObject && state["library"] is JsonArray entries)
+            foreach (var entry in entries)
             {
-                var game = Entry(line);
+                var game = Entry(entry);
                 if (game is not null) library.Add(game);
             }
 
@@ -50,15 +50,15 @@ public sealed record WorkspaceFacts(IReadOnlyList<LibraryGame> Library, PackFact
 
     private static LibraryGame? Entry(JsonNode? node)
     {
-        if (node is not JsonObject line) return null;
-        var place = Text(line["placeId"]);
-        var name = Text(line["name"]);
-        var added = SocialJson.Time(Text(line["addedAt"]));
-        var universe = line["universeId"] is null ? null : Text(line["universeId"]);
+        if (node is not JsonObject entry) return null;
+        var place = Text(entry["placeId"]);
+        var name = Text(entry["name"]);
+        var added = SocialJson.Time(Text(entry["addedAt"]));
+        var universe = entry["universeId"] is null ? null : Text(entry["universeId"]);
         if (!Evnevan.Core.Games.GameIds.IsPlaceId(place) || !SocialJson.IsLine(name, 120)
             || added is null) return null;
-        if (line["universeId"] is not null && !Evnevan.Core.Games.GameIds.IsUniverseId(universe)) return null;
-        if (line["favorite"] is not JsonValue flag || !flag.TryGetValue(out bool favorite)) return null;
+        if (entry["universeId"] is not null && !Evnevan.Core.Games.GameIds.IsUniverseId(universe)) return null;
+        if (entry["favorite"] is not JsonValue flag || !flag.TryGetValue(out bool favorite)) return null;
         return new LibraryGame(universe, place, name!, favorite, added);
     }
 
