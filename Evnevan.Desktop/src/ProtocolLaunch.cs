@@ -31,7 +31,7 @@ public sealed class ProtocolLaunch(
         // reparse point such as a symbolic link or junction.
         if (!Path.IsPathFullyQualified(executable) ||
             !Path.GetFileName(executable).Equals(
-                "RobloxPlayerBeta.exe",
+                CoreService.PlayerExecutable,
                 StringComparison.OrdinalIgnoreCase) ||
             !File.Exists(executable) ||
             (File.GetAttributes(executable) & FileAttributes.ReparsePoint) != 0)
