@@ -91,6 +91,6 @@ public sealed class ProtocolLaunch(
         cancellationToken.ThrowIfCancellationRequested();
         var applyPayload = JsonSerializer.SerializeToElement(
             new { profileId, installationId, previewFingerprint = fingerprint });
-        _ = await Task.Run(() => core.ExecuteAsync("apply_profile", applyPayload), cancellationToken);
+        await Task.Run(() => core.ExecuteAsync("apply_profile", applyPayload), cancellationToken);
     }
 }
