@@ -10,7 +10,7 @@ public sealed class WindowsInstallerRunner : IInstallerRunner
     public static ProcessStartInfo CreateStartInfo(string msi, string log)
     {
         var info = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"msiexec.exe")) { UseShellExecute = false, CreateNoWindow = true };
-        foreach (var a in new[] { "/i", msi, "/qn", "/norestart", "/L*V", log, "EVNEVAN_NO_LAUNCH=1" }) info.ArgumentList.Add(a);
+        foreach (var argument in new[] { "/i", msi, "/qn", "/norestart", "/L*V", log, "EVNEVAN_NO_LAUNCH=1" }) info.ArgumentList.Add(argument);
         return info;
     }
     public async Task<int> RunAsync(string verifiedMsiPath,string logPath)
