@@ -27,8 +27,8 @@ public static partial class UpdateRuntimeTrust
                 key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(value ?? ""), out _);
                 keys.Add(name[(Prefix.Length + "FeedKey.".Length)..], key);
             }
-            var feedOnly = metadata.TryGetValue(Prefix + "FeedOnly", out var flag) && flag is not null
-                ? bool.Parse(flag)
+            var feedOnly = metadata.TryGetValue(Prefix + "FeedOnly", out var feedOnlyValue) && feedOnlyValue is not null
+                ? bool.Parse(feedOnlyValue)
                 : false;
             var pins = metadata.TryGetValue(Prefix + "SignerSpkiSha256", out var pinned) && pinned is not null
                 ? pinned.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
