@@ -130,7 +130,7 @@ public sealed class EventHub
     {
         var page = Attach(source, view.PostWebMessageAsJson);
 
-        void Loading(object? _, CoreWebView2ContentLoadingEventArgs __) => page.Loading();
+        void Loading(object? _, CoreWebView2ContentLoadingEventArgs args) => page.Loading();
         void Failed(object? _, CoreWebView2ProcessFailedEventArgs args) => page.ProcessFailed(args.ProcessFailedKind);
 
         view.ContentLoading += Loading;
