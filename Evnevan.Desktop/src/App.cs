@@ -93,7 +93,7 @@ public partial class App : Application
             return;
         }
 
-        if (e.Args is ["--check-composition"])
+        if (e.Args is [Overlay.OverlaySurface.CheckSwitch])
         {
             Shutdown(Overlay.OverlaySurface.CompositionControlWorks() ? 0 : 1);
             return;
@@ -283,7 +283,7 @@ public partial class App : Application
         if (ProtocolActivation.TryParseActivation(args, out var uri))
             return new(StartKind.Link, uri);
 
-        if (args is ["--background"])
+        if (args is [StartupRegistration.BackgroundSwitch])
             return new(StartKind.Background);
 
         // Test mode tolerates extra arguments. For example, ["x", "--background"] reads as
@@ -291,7 +291,7 @@ public partial class App : Application
         return testMode
             ? new(
                 args.Contains(
-                    "--background",
+                    StartupRegistration.BackgroundSwitch,
                     StringComparer.Ordinal
                 )
                     ? StartKind.Background
