@@ -1,5 +1,3 @@
-using Microsoft.Win32.SafeHandles;
-
 namespace Evnevan.Update
 {
     public static class PortableInstall
@@ -9,7 +7,6 @@ namespace Evnevan.Update
             var path = claim.Path;
             using var lease = new UpdatePathLease(Path.GetDirectoryName(path)!);
             using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 64 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
-            using var parentHandle = new SafeFileHandle(lease.ParentHandle.DangerousGetHandle(), ownsHandle: false);
             if (source.Length != claim.Size)
                 throw new InvalidDataException("update size mismatch");
 
