@@ -46,7 +46,7 @@ internal sealed class FrameClock
 {
     private static readonly long Keep = 2 * FrameRateMath.TicksPerSecond;
     private readonly object gate = new();
-    private readonly Dictionary<int, (Queue<long> Flips, Queue<long> Blits)> processes = [];
+    private readonly Dictionary<int, (Queue<long> Dxgi, Queue<long> Kernel)> processes = [];
 
     public void Add(PresentEvent present)
     {
@@ -56,7 +56,7 @@ internal sealed class FrameClock
                 processes[present.ProcessId] = queues = (new Queue<long>(), new Queue<long>());
 
             // Two seconds is double the window; older events cannot land in the window again.
-            var queue = present.Kind == PresentKind.Dxgi ? queues.Flips : queues.Blits;
+            var queue = present.Kind == PresentKind.Dxgi ? queues.Dxgi : queues.Kernel;
             queue.Enqueue(present.Ticks);
             // The count cap below bounds memory for a process presenting faster than about 2048
             // per second, where the two-second trim alone would not.
@@ -74,11 +74,11 @@ internal sealed class FrameClock
         lock (gate)
         {
             // A snapshot, so forgotten processes can be removed inside the loop.
-            foreach (var (id, (flips, blits)) in processes.ToArray())
+            foreach (var (id, (dxgi, kernel)) in processes.ToArray())
             {
                 // An empty queue counts as long.MinValue so the other kind decides; ticks is the
                 // newest present of either kind.
-                var ticks = Math.Max(flips.Count > 0 ? flips.Max() : long.MinValue, blits.Count > 0 ? blits.Max() : long.MinValue);
+                var ticks = Math.Max(dxgi.Count > 0 ? dxgi.Max() : long.MinValue, kernel.Count > 0 ? kernel.Max() : long.MinValue);
                 if (ticks < since)
                 {
                     processes.Remove(id);
@@ -86,7 +86,7 @@ internal sealed class FrameClock
                 }
                 // The window is measured back from the newest present of either kind, so DXGI
                 // presents that stopped a second ago give way to kernel ones.
-                var queue = flips.Count > 0 && flips.Max() > ticks - FrameRateMath.Window ? flips : blits;
+                var queue = dxgi.Count > 0 && dxgi.Max() > ticks - FrameRateMath.Window ? dxgi : kernel;
                 // A process with too few presents gets no entry rather than zero.
                 if (FrameRateMath.Fps(queue) is { } fps)
                     rates[id] = fps;
